@@ -17,13 +17,13 @@ static class ShipNames
     private const string RenameRpc = "GRShipBeacon.Rename";
     private const string ApplyRpc = "GRShipBeacon.ApplyName";
     private const string ResultRpc = "GRShipBeacon.NameResult";
-    private const string RestoreKey = "gr.ship.restore";
+    internal const string RestoreKey = "gr.ship.restore";
     /// <summary>
     /// One limit serves both the server check and the text box's maximum length.
     /// </summary>
     private const int NameLimit = 10;
 
-    private static readonly int NameKey = StringExtensionMethods.GetStableHashCode("gr.ship.name");
+    internal static readonly int NameKey = StringExtensionMethods.GetStableHashCode("gr.ship.name");
     private static readonly int MarkKey = StringExtensionMethods.GetStableHashCode("upgrade_mark");
     private static readonly int GalleonPrefab = StringExtensionMethods.GetStableHashCode("ShipGalleon_DO");
     /// <summary>

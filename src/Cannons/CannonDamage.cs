@@ -113,7 +113,7 @@ static class CannonDamage
                 hit.m_pushForce = 0f;
                 return;
             }
-            CannonHit kind = hit.m_hitType;
+            CannonHit kind = (CannonHit)hit.m_hitType;
             // The mark carries the geometry fraction in m_radius. For example, a max health of
             // 800, a share of 0.25 and a geometry of 0.5 give raw = 800 × 0.25 × 0.5 = 100, which
             // DamageMix turns into this kind's damage; m_radius then receives the kind's area

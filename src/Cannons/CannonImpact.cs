@@ -163,7 +163,7 @@ static class CannonImpact
     static void Mark(HitData hit, CannonHit kind, float geometry)
     {
         hit.m_damage = default;
-        hit.m_hitType = kind;
+        hit.m_hitType = (HitData.HitType)kind;
         hit.m_radius = geometry;
         hit.m_backstabBonus = 1f;
         hit.SetAttacker(null);
@@ -199,9 +199,9 @@ static class CannonImpact
 
         static void Postfix(Projectile __instance)
         {
-            // Projectiles set up outside a cannon spawn, or whose kind is Generic, are left
+            // Projectiles set up outside a cannon spawn, or whose kind is None, are left
             // untouched.
-            if(SpawningShip == ZDOID.None || CannonBalance.ProjectileKind(__instance) == CannonHit.Generic)
+            if(SpawningShip == ZDOID.None || CannonBalance.ProjectileKind(__instance) == CannonHit.None)
                 return;
             ZDO zdo = __instance.GetComponent<ZNetView>().GetZDO();
             if(CannonBalance.ProjectileKind(__instance) != CannonHit.BombImpact)
@@ -249,7 +249,7 @@ static class CannonImpact
             CannonHit kind = CannonBalance.ProjectileKind(__instance);
             // A non-cannon projectile records default, whose null Source matches no projectile, so
             // the filter and postfix do nothing for it.
-            current = kind == CannonHit.Generic ? default : new Impact(__instance, kind, collider, hitPoint);
+            current = kind == CannonHit.None ? default : new Impact(__instance, kind, collider, hitPoint);
         }
 
         static void Finalizer(Impact __state) => current = __state;

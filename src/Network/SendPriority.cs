@@ -12,7 +12,7 @@ using System.Runtime.CompilerServices;
 using JalneTix.Sync;
 using HarmonyLib;
 using UnityEngine;
-using static JalneTix.Sync.ZdoSending;
+using static JalneTix.Network.ZdoSending;
 
 namespace JalneTix.Network;
 

@@ -1,0 +1,98 @@
+/*
+ * Stand-in for the game's main scene and its own prefabs. GameScene.Start loads a world the way
+ * the scene does: the network session (ZNet, which makes ZDOMan and ZRoutedRpc), the prefab
+ * registry (ZNetScene, whose Awake the mods extend), the world systems, the map and the HUD, the
+ * language, then the local player unless the server is dedicated. GameScene.Stop tears it down.
+ * The terrain is a round island of 40 m at height 32 in a sea 20 m deep; a run may set its own.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class GameScene
+{
+    private static readonly List<GameObject> Loaded = new List<GameObject>();
+    private static List<GameObject> prefabs;
+
+    public static void Start(bool server = true, bool dedicated = false)
+    {
+        ZNet.m_isServer = server;
+        ZNet.m_isDedicated = dedicated;
+        Application.isBatchMode = dedicated;
+        WorldGenerator.instance = new WorldGenerator((x, z) => x * x + z * z < 1600f ? 32f : 10f);
+
+        Add("_ZNet").AddComponent<ZNet>();
+        GameObject root = new GameObject("_NetSceneRoot");
+        root.SetActive(false);
+        root.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs ??= Prefabs());
+        Loaded.Add(root);
+        root.SetActive(true);
+        GameObject main = Add("_GameMain");
+        main.AddComponent<Game>().m_portalPrefabs.Add(prefabs.Find(prefab => prefab.name == "portal_wood"));
+        main.AddComponent<ZoneSystem>();
+        main.AddComponent<RandEventSystem>();
+        Add("_Minimap").AddComponent<Minimap>();
+        GameObject hud = Add("_Hud");
+        hud.AddComponent<Hud>();
+        hud.AddComponent<MessageHud>();
+        hud.AddComponent<TextInput>();
+        hud.AddComponent<Chat>();
+        Localization.instance.SetupLanguage("English");
+        if (!dedicated) Game.instance.SpawnPlayer(new Vector3(0f, 32f, 0f));
+    }
+
+    public static void Stop()
+    {
+        if (Player.m_localPlayer) Object.Destroy(Player.m_localPlayer.gameObject);
+        for (int i = Loaded.Count - 1; i >= 0; i--) Object.Destroy(Loaded[i]);
+        Loaded.Clear();
+        Engine.Clear();
+        WorldGenerator.instance = null;
+    }
+
+    private static GameObject Add(string name)
+    {
+        var created = new GameObject(name);
+        Loaded.Add(created);
+        return created;
+    }
+
+    private static GameObject Child(GameObject parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
+    }
+
+    /// <summary>The game's own prefabs that the mods name: the player, a Karve and the wooden portal.</summary>
+    private static List<GameObject> Prefabs()
+    {
+        GameObject player = Engine.Asset("Player");
+        player.layer = LayerMask.NameToLayer("character");
+        player.AddComponent<ZNetView>().m_persistent = false;
+        player.AddComponent<Rigidbody>();
+        CapsuleCollider body = player.AddComponent<CapsuleCollider>();
+        body.center = Vector3.up;
+        body.radius = 0.4f;
+        player.AddComponent<Player>().m_health = 100f;
+
+        GameObject karve = Engine.Asset("Karve");
+        karve.layer = LayerMask.NameToLayer("vehicle");
+        karve.AddComponent<ZNetView>();
+        karve.AddComponent<Rigidbody>();
+        karve.AddComponent<ZSyncTransform>();
+        BoxCollider hull = Child(karve, "FloatCollider").AddComponent<BoxCollider>();
+        hull.size = new Vector3(3f, 1.5f, 9f);
+        hull.isTrigger = true;
+        Child(karve, "piece_chest").AddComponent<Container>();
+        karve.AddComponent<Ship>().m_floatCollider = hull;
+
+        GameObject portal = Engine.Asset("portal_wood");
+        portal.layer = LayerMask.NameToLayer("piece");
+        portal.AddComponent<ZNetView>();
+        portal.AddComponent<BoxCollider>().size = new Vector3(3f, 4f, 0.5f);
+        GameObject glow = Child(portal, "TargetFound");
+        TeleportWorld teleport = portal.AddComponent<TeleportWorld>();
+        teleport.m_target_found = glow.AddComponent<EffectFade>();
+        return new List<GameObject> { player, karve, portal };
+    }
+}
