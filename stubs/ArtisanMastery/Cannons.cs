@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Artisan_Mastery
@@ -34,6 +35,7 @@ namespace Artisan_Mastery
         public readonly Dictionary<string, float> ReloadingUntil = new Dictionary<string, float>();
         private ZNetView _hostNview;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Awake()
         {
             _hostNview = GetComponentInParent<ZNetView>();
@@ -74,6 +76,7 @@ namespace Artisan_Mastery
 
         public AmmoProfile GetAmmoProfile(int index) => index >= 0 && index < _ammoProfiles.Count ? _ammoProfiles[index] : null;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SpawnProjectileServer(Vector3 position, Quaternion rotation, Vector3 velocity, string prefab, Character owner, string cannon, long player)
         {
             GameObject projectilePrefab = ZNetScene.instance.GetPrefab(prefab);
@@ -94,6 +97,7 @@ namespace Artisan_Mastery
             if (fx) Instantiate(fx, position, rotation);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RPC_Cooldown(long sender, string cannonName, float duration) => ReloadingUntil[cannonName] = Time.time + duration;
     }
 }

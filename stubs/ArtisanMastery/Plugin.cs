@@ -5,6 +5,7 @@
  * (NavigationMarkShipUpgradeSyncPatch).
  */
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -85,6 +86,7 @@ namespace Artisan_Mastery
 
         public bool Has(string upgrade) => nview.IsValid() && nview.GetZDO().GetBool(upgrade);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplyAllUpgrades()
         {
             if (!nview.IsValid()) return;

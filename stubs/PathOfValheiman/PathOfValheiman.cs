@@ -5,7 +5,7 @@
  * item and builds a ship from one.
  */
 using System;
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -69,12 +69,14 @@ namespace PassiveTree
             }
 
             /// <summary>True for a drawbridge, which the doors must leave alone.</summary>
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool Bridge(Door d) => d.name.IndexOf("bridge", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>Ore rule: a portal that lets all items through, or a pack the portal allows, travels.</summary>
         public static class PortalOre
         {
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool Through(TeleportWorld portal, Func<bool> travel)
             {
                 Player player = Player.m_localPlayer;
@@ -88,6 +90,7 @@ namespace PassiveTree
             private const string ShipKey = "pt.ship";
 
             /// <summary>Packs a ship into a crate item that names its prefab; the ship is removed.</summary>
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static ItemDrop.ItemData Pack(Ship ship)
             {
                 ItemDrop.ItemData crate = CratePrefab.GetComponent<ItemDrop>().m_itemData.Clone();
@@ -98,6 +101,7 @@ namespace PassiveTree
             }
 
             /// <summary>Builds the ship a crate names at a place and hands it back.</summary>
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public static Ship Build(ItemDrop.ItemData crate, Vector3 position, Quaternion rotation)
             {
                 GameObject prefab = crate.m_customData.TryGetValue(ShipKey, out string name) ? ZNetScene.instance.GetPrefab(name) : null;

@@ -17,6 +17,7 @@ namespace UnityEngine
         private static readonly List<(MonoBehaviour Target, string Method, double At)> invokes = new List<(MonoBehaviour, string, double)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static double fixedBacklog;
+        internal static int copying;
 
         /// <summary>A new asset root: a prefab that takes no messages until instantiated.</summary>
         public static GameObject Asset(string name)

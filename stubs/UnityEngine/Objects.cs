@@ -60,7 +60,11 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source is null) throw new ArgumentException("Only game objects and components can be instantiated.");
             var map = new Dictionary<Object, Object>();
-            GameObject copy = source.CopyHierarchy(map);
+            // The copy takes no messages until it is complete.
+            Engine.copying++;
+            GameObject copy;
+            try { copy = source.CopyHierarchy(map); }
+            finally { Engine.copying--; }
             copy.name = source.name + "(Clone)";
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
@@ -431,7 +435,7 @@ namespace UnityEngine
                 else Engine.Untrack(gameObject);
             }
             if (worldPositionStays) SetPositionAndRotation(worldPosition, worldRotation);
-            if (parent is not null && gameObject.InScene) gameObject.Wake();
+            if (parent is not null && gameObject.InScene && Engine.copying == 0) gameObject.Wake();
         }
 
         public Transform GetChild(int index) => children[index];

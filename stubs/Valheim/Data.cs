@@ -284,6 +284,7 @@ public class ZDO
     public bool HasOwner() => owner != 0L;
     public bool IsOwner() => owner != 0L && owner == ZDOMan.GetSessionID();
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SetOwner(long uid)
     {
         if (owner == uid) return;

@@ -1,0 +1,74 @@
+/*
+ * The host's part, done once per test run: the plugins are loaded through the BepInEx stand-in
+ * into a fresh game folder and a host world is started on the game stand-in. Tests run one at a
+ * time, since the game's statics and the Harmony patches belong to the whole process. A check
+ * that needs another start runs the example as a child process on a game folder of its own.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Artisan_Mastery;
+using BepInEx.Logging;
+using PassiveTree;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+[CollectionDefinition(nameof(World))]
+public sealed class WorldCollection : ICollectionFixture<World> { }
+
+public sealed class World : IDisposable
+{
+    public readonly string Root = NewFolder();
+    public readonly List<string> Log = new List<string>();
+
+    public World()
+    {
+        BepInEx.Logging.Logger.Listeners.Add(new Listener(Log));
+        Host.Load(Root, new[] { typeof(Jotunn.Main).Assembly, typeof(Artisan_MasteryPlugin).Assembly, typeof(PathOfValheimanPlugin).Assembly, typeof(JalneTix.Plugin).Assembly });
+        GameScene.Start();
+        Host.Run(5);
+    }
+
+    public void Dispose()
+    {
+        GameScene.Stop();
+        Directory.Delete(Root, true);
+    }
+
+    public static string LastMessage => MessageHud.instance.m_shown.Count == 0 ? null : MessageHud.instance.m_shown[^1].Text;
+
+    public static GameObject Spawn(string prefab, Vector3 at) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
+    /// <summary>Starts the example on a new game folder holding its plugins, after prepare has
+    /// added its input; returns what the run printed.</summary>
+    public static string StartChild(Action<string> prepare)
+    {
+        string tests = AppContext.BaseDirectory, root = NewFolder();
+        string example = Path.GetFullPath(Path.Combine(tests, "../../../../example/bin", new DirectoryInfo(tests).Parent.Name, "net10.0"));
+        string plugins = Path.Combine(root, "BepInEx", "plugins");
+        Directory.CreateDirectory(plugins);
+        foreach (string plugin in Directory.GetFiles(Path.Combine(example, "BepInEx", "plugins")))
+            File.Copy(plugin, Path.Combine(plugins, Path.GetFileName(plugin)));
+        prepare(root);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(example, "Example.dll"));
+        start.ArgumentList.Add(root);
+        using Process child = Process.Start(start);
+        string output = child.StandardOutput.ReadToEnd() + child.StandardError.ReadToEnd();
+        child.WaitForExit();
+        return output;
+    }
+
+    private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jalnetix-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    private sealed class Listener : ILogListener
+    {
+        private readonly List<string> lines;
+        public Listener(List<string> lines) { this.lines = lines; }
+        public void LogEvent(object sender, LogEventArgs eventArgs) => lines.Add(eventArgs.Level + " " + eventArgs.Data);
+        public void Dispose() { }
+    }
+}
