@@ -7,19 +7,8 @@ using PassiveTree;
 using UnityEngine;
 using Xunit;
 
-[Collection(nameof(World))]
-public class CrateTests
+public class CrateTests : WorldTest
 {
-    private static Ship Galleon(Vector3 at, string name)
-    {
-        GameObject galleon = World.Spawn("ShipGalleon_DO", at);
-        ZDO zdo = galleon.GetComponent<ZNetView>().GetZDO();
-        zdo.Set("upgrade_mark", true);
-        zdo.Set("gr.ship.name", name);
-        Host.Run(1);
-        return galleon.GetComponent<Ship>();
-    }
-
     private static Inventory Hold(Ship ship) => ship.transform.Find("piece_chest").GetComponent<Container>().GetInventory();
 
     private static ZDO Zdo(Ship ship) => ship.GetComponent<ZNetView>().GetZDO();
@@ -27,7 +16,7 @@ public class CrateTests
     [Fact]
     public void PackedGalleonKeepsUpgradesCargoAndName()
     {
-        Ship ship = Galleon(new Vector3(0f, 30f, 70f), "Sea Wolf");
+        Ship ship = World.Galleon(new Vector3(0f, 30f, 70f), "Sea Wolf");
         Hold(ship).AddItem(ZNetScene.instance.GetPrefab("CannonballIron_DO"), 5);
 
         ItemDrop.ItemData crate = Conveniences.OpenShipyard.Pack(ship);
@@ -41,28 +30,25 @@ public class CrateTests
         Assert.Equal("Sea Wolf", Zdo(built).GetString("gr.ship.name"));
         Assert.Equal("", Zdo(built).GetString("gr.ship.restore"));
         Assert.Equal("Ship name restored from the crate.", World.LastMessage);
-        ZNetScene.instance.Destroy(built.gameObject);
     }
 
     [Fact]
     public void NameTakenMeanwhileLeavesTheGalleonUnnamed()
     {
-        ItemDrop.ItemData crate = Conveniences.OpenShipyard.Pack(Galleon(new Vector3(0f, 30f, 70f), "Storm"));
-        Ship other = Galleon(new Vector3(-60f, 30f, 70f), "STORM");
+        ItemDrop.ItemData crate = Conveniences.OpenShipyard.Pack(World.Galleon(new Vector3(0f, 30f, 70f), "Storm"));
+        Ship other = World.Galleon(new Vector3(-60f, 30f, 70f), "STORM");
         Ship built = Conveniences.OpenShipyard.Build(crate, new Vector3(60f, 30f, 90f), Quaternion.identity);
         Host.Run(75);
 
         Assert.Equal("", Zdo(built).GetString("gr.ship.name"));
         Assert.Equal("", Zdo(built).GetString("gr.ship.restore"));
         Assert.Equal("Another ship already has that name.", World.LastMessage);
-        ZNetScene.instance.Destroy(built.gameObject);
-        ZNetScene.instance.Destroy(other.gameObject);
     }
 
     [Fact]
     public void CrateWithoutTheDataBuildsAPlainGalleon()
     {
-        Ship ship = Galleon(new Vector3(0f, 30f, 70f), "Gull");
+        Ship ship = World.Galleon(new Vector3(0f, 30f, 70f), "Gull");
         Hold(ship).AddItem(ZNetScene.instance.GetPrefab("CannonballIron_DO"), 5);
         ItemDrop.ItemData crate = Conveniences.OpenShipyard.Pack(ship);
         foreach (string key in crate.m_customData.Keys.Where(key => key.StartsWith("gr.")).ToList()) crate.m_customData.Remove(key);
@@ -72,7 +58,6 @@ public class CrateTests
         Assert.False(Zdo(built).GetBool("upgrade_mark"));
         Assert.Empty(Hold(built).GetAllItems());
         Assert.Equal("", Zdo(built).GetString("gr.ship.restore"));
-        ZNetScene.instance.Destroy(built.gameObject);
     }
 
     [Fact]
@@ -88,14 +73,12 @@ public class CrateTests
         Assert.Equal(new[] { "pt.ship" }, crate.m_customData.Keys);
         Assert.Equal("Karve", Utils.GetPrefabName(built.gameObject));
         Assert.Empty(Hold(built).GetAllItems());
-        ZNetScene.instance.Destroy(built.gameObject);
     }
 
     [Fact]
     public void AutomaticDoorsLeaveTheAnchorLeverAlone()
     {
         Player player = Player.m_localPlayer;
-        Vector3 start = player.transform.position;
         Ship ship = World.Spawn("ShipGalleon_DO", new Vector3(0f, 30f, 70f)).GetComponent<Ship>();
         Zdo(ship).Set("upgrade_anchor", true);
         Host.Run(1);
@@ -110,8 +93,5 @@ public class CrateTests
 
         Assert.Equal(1, door.GetComponent<Door>().GetState());
         Assert.Equal(0, lever.GetState());
-        player.transform.position = start;
-        ZNetScene.instance.Destroy(door);
-        ZNetScene.instance.Destroy(ship.gameObject);
     }
 }

@@ -19,6 +19,21 @@ using Xunit;
 [CollectionDefinition(nameof(World))]
 public sealed class WorldCollection : ICollectionFixture<World> { }
 
+/// <summary>A test in the shared world; what it leaves in the world is removed after it.</summary>
+[Collection(nameof(World))]
+public abstract class WorldTest : IDisposable
+{
+    public void Dispose()
+    {
+        foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
+            if (view.gameObject != Player.m_localPlayer.gameObject) ZNetScene.instance.Destroy(view.gameObject);
+        Player.m_localPlayer.transform.position = new Vector3(0f, 32f, 0f);
+        Localization.instance.SetupLanguage("English");
+        TextInput.instance.Hide();
+        Host.Run(1);
+    }
+}
+
 public sealed class World : IDisposable
 {
     public readonly string Root = NewFolder();
@@ -41,6 +56,36 @@ public sealed class World : IDisposable
     public static string LastMessage => MessageHud.instance.m_shown.Count == 0 ? null : MessageHud.instance.m_shown[^1].Text;
 
     public static GameObject Spawn(string prefab, Vector3 at) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
+    /// <summary>A galleon with Artisan Mastery's mark and, when given, a name.</summary>
+    public static Ship Galleon(Vector3 at, string name = null)
+    {
+        GameObject galleon = Spawn("ShipGalleon_DO", at);
+        ZDO zdo = galleon.GetComponent<ZNetView>().GetZDO();
+        zdo.Set("upgrade_mark", true);
+        if (name != null) zdo.Set("gr.ship.name", name);
+        Host.Run(1);
+        return galleon.GetComponent<Ship>();
+    }
+
+    /// <summary>Leaves the host world for a world of another role; disposing goes back to a host world.</summary>
+    public static IDisposable Load(bool server, bool dedicated = false)
+    {
+        GameScene.Stop();
+        GameScene.Start(server, dedicated);
+        Host.Run(2);
+        return new Back();
+    }
+
+    private sealed class Back : IDisposable
+    {
+        public void Dispose()
+        {
+            GameScene.Stop();
+            GameScene.Start();
+            Host.Run(2);
+        }
+    }
 
     /// <summary>Starts the example on a new game folder holding its plugins, after prepare has
     /// added its input; returns what the run printed.</summary>

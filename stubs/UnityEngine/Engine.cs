@@ -46,12 +46,11 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        /// <summary>Destroys every scene object, as the engine does when the player quits.</summary>
-        public static void Clear()
+        /// <summary>Destroys every scene object but those kept with DontDestroyOnLoad.</summary>
+        public static void UnloadScene()
         {
             foreach (GameObject root in roots.ToArray())
-                if (!root.asset) Object.Destroy(root);
-            invokes.Clear();
+                if (!root.asset && !root.persistent) Object.Destroy(root);
         }
 
         internal static IEnumerable<GameObject> Roots()

@@ -122,7 +122,12 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        /// <summary>Keeps an object's root when the scene is unloaded.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject gameObject = target as GameObject ?? (target as Component)?.gameObject;
+            if (gameObject) gameObject.transform.root.gameObject.persistent = true;
+        }
     }
 
     public sealed class GameObject : Object
@@ -131,6 +136,8 @@ namespace UnityEngine
         private bool active = true;
         /// <summary>Marks the root of an asset hierarchy: a prefab, which takes no messages.</summary>
         internal bool asset;
+        /// <summary>Marks a root that outlives the scene.</summary>
+        internal bool persistent;
 
         public Transform transform { get; private set; }
         public int layer { get; set; }

@@ -20,7 +20,8 @@ public interface ISocket
     void Close();
 }
 
-/// <summary>A connection to another machine that keeps every package sent to it until drained.</summary>
+/// <summary>A connection to another machine: it keeps every package sent to it, and hands in
+/// what that machine sends, as its own ZRpc and ZRoutedRpc would.</summary>
 public class PeerSocket : ISocket
 {
     public readonly List<ZPackage> Sent = new List<ZPackage>();
@@ -32,6 +33,39 @@ public class PeerSocket : ISocket
     public void Send(ZPackage package) => Sent.Add(new ZPackage(package.GetArray()));
     public int GetSendQueueSize() => Queued;
     public void Close() => Connected = false;
+
+    /// <summary>Another machine connects and introduces itself with its session id.</summary>
+    public static ZNetPeer Join(long uid, string playerName = "Remote")
+    {
+        ZNetPeer peer = ZNet.instance.Connect(new PeerSocket());
+        var info = new ZPackage();
+        info.Write(uid);
+        info.Write(playerName);
+        Call(peer, "PeerInfo", info);
+        return peer;
+    }
+
+    /// <summary>The other machine calls a method on this connection.</summary>
+    public static void Call(ZNetPeer peer, string method, params object[] parameters) => peer.m_rpc.Receive(ZRpc.Pack(method, parameters));
+
+    /// <summary>A routed call from sender to target arrives on this connection: sent by the other
+    /// machine itself, or relayed by the server.</summary>
+    public static void CallRouted(ZNetPeer peer, long sender, long target, string method, params object[] parameters) =>
+        Call(peer, "RoutedRPC", ZRoutedRpc.Pack(sender, target, ZDOID.None, method, parameters));
+
+    /// <summary>The arguments of every routed call named method that went out on this connection.</summary>
+    public List<ZPackage> Routed(string method)
+    {
+        var found = new List<ZPackage>();
+        foreach (ZPackage package in Sent)
+        {
+            package.SetPos(0);
+            if (package.ReadInt() != "RoutedRPC".GetStableHashCode()) continue;
+            var call = ZRoutedRpc.Unpack(package.ReadPackage());
+            if (call.Method == method.GetStableHashCode()) found.Add(call.Arguments);
+        }
+        return found;
+    }
 }
 
 public class ZRpc : IDisposable
@@ -53,11 +87,17 @@ public class ZRpc : IDisposable
     public void Invoke(string method, params object[] parameters)
     {
         if (!m_socket.IsConnected()) return;
+        ZPackage package = Pack(method, parameters);
+        m_sentData += package.Size();
+        m_socket.Send(package);
+    }
+
+    internal static ZPackage Pack(string method, object[] parameters)
+    {
         var package = new ZPackage();
         package.Write(method.GetStableHashCode());
         foreach (object parameter in parameters) package.WriteObject(parameter);
-        m_sentData += package.Size();
-        m_socket.Send(package);
+        return package;
     }
 
     /// <summary>A package that arrived from the other end.</summary>
@@ -155,17 +195,26 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters) =>
+        Route(Pack(m_id, targetPeerID, targetZDO, methodName, parameters), targetPeerID);
+
+    internal static ZPackage Pack(long sender, long target, ZDOID targetZDO, string method, object[] parameters)
     {
         var data = new ZPackage();
-        data.Write(m_id);
-        data.Write(targetPeerID);
+        data.Write(sender);
+        data.Write(target);
         data.Write(targetZDO);
-        data.Write(methodName.GetStableHashCode());
+        data.Write(method.GetStableHashCode());
         var arguments = new ZPackage();
         foreach (object parameter in parameters) arguments.WriteObject(parameter);
         data.Write(arguments);
-        Route(data, targetPeerID);
+        return data;
+    }
+
+    internal static (long Sender, long Target, ZDOID Zdo, int Method, ZPackage Arguments) Unpack(ZPackage data)
+    {
+        data.SetPos(0);
+        return (data.ReadLong(), data.ReadLong(), data.ReadZDOID(), data.ReadInt(), data.ReadPackage());
     }
 
     /// <summary>Delivers here when this session is a target, and passes the call on: the server to
@@ -182,36 +231,25 @@ public class ZRoutedRpc
         }
     }
 
-    private static long Sender(ZPackage data)
-    {
-        data.SetPos(0);
-        return data.ReadLong();
-    }
+    private static long Sender(ZPackage data) => Unpack(data).Sender;
 
     private void RPC_RoutedRPC(ZRpc rpc, ZPackage data)
     {
-        data.SetPos(8);
-        long target = data.ReadLong();
-        if (m_server) Route(data, target);
+        if (m_server) Route(data, Unpack(data).Target);
         else Handle(data);
     }
 
     private void Handle(ZPackage data)
     {
-        data.SetPos(0);
-        long sender = data.ReadLong();
-        data.ReadLong();
-        ZDOID targetZDO = data.ReadZDOID();
-        int method = data.ReadInt();
-        ZPackage arguments = data.ReadPackage();
-        if (targetZDO.IsNone())
+        var call = Unpack(data);
+        if (call.Zdo.IsNone())
         {
-            if (m_functions.TryGetValue(method, out Delegate handler))
-                handler.DynamicInvoke(RpcArguments.Read(handler, sender, arguments));
+            if (m_functions.TryGetValue(call.Method, out Delegate handler))
+                handler.DynamicInvoke(RpcArguments.Read(handler, call.Sender, call.Arguments));
             return;
         }
-        GameObject target = ZNetScene.instance ? ZNetScene.instance.FindInstance(targetZDO) : null;
-        if (target) target.GetComponent<ZNetView>()?.HandleRoutedRPC(sender, method, arguments);
+        GameObject target = ZNetScene.instance ? ZNetScene.instance.FindInstance(call.Zdo) : null;
+        if (target) target.GetComponent<ZNetView>()?.HandleRoutedRPC(call.Sender, call.Method, call.Arguments);
     }
 }
 

@@ -45,7 +45,7 @@ public static class GameScene
         if (Player.m_localPlayer) Object.Destroy(Player.m_localPlayer.gameObject);
         for (int i = Loaded.Count - 1; i >= 0; i--) Object.Destroy(Loaded[i]);
         Loaded.Clear();
-        Engine.Clear();
+        Engine.UnloadScene();
         WorldGenerator.instance = null;
     }
 
