@@ -177,6 +177,8 @@ public class Minimap : MonoBehaviour
 
     public readonly List<PinData> m_pins = new List<PinData>();
     public readonly Dictionary<PinType, Sprite> m_icons = new Dictionary<PinType, Sprite>();
+    /// <summary>How often the map has redrawn its pins.</summary>
+    public int m_pinRedraws;
     private bool m_hasGenerated;
     private bool m_pinUpdateRequired;
     private bool m_open;
@@ -196,7 +198,9 @@ public class Minimap : MonoBehaviour
     {
         m_hasGenerated = true;
         UpdatePlayerPins(Time.deltaTime);
-        if (m_pinUpdateRequired) m_pinUpdateRequired = false;
+        if (!m_pinUpdateRequired) return;
+        m_pinUpdateRequired = false;
+        m_pinRedraws++;
     }
 
     public static bool IsOpen() => instance && instance.m_open;
