@@ -72,7 +72,7 @@ namespace Artisan_Mastery
             hull.isTrigger = true;
             Child(galleon, "Deck", new Vector3(0f, 1.3f, 0f), vehicle).AddComponent<BoxCollider>().size = new Vector3(6f, 0.4f, 24f);
             ShipControlls helm = Box<ShipControlls>(Child(galleon, "ShipControlls", new Vector3(0f, 2.2f, -10f), piece), new Vector3(0.8f, 1.2f, 0.8f));
-            Box<Container>(Child(galleon, "piece_chest", new Vector3(0f, 2f, 5f), piece), new Vector3(1.4f, 0.9f, 0.8f)).m_width = 6;
+            Box<Container>(Child(galleon, "piece_chest", new Vector3(2.2f, 1.95f, 8f), piece), new Vector3(1.4f, 0.9f, 0.8f)).m_width = 6;
             GameObject upgrades = Child(galleon, "Upgrades", Vector3.zero);
             GameObject mark = Child(upgrades, "Mark", new Vector3(0f, 4f, 11f));
             Child(mark, "Button", Vector3.zero, piece).AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);

@@ -369,13 +369,10 @@ public class Player : Humanoid
         if (m_teleportTimer <= 2f) return;
         transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
         if (m_teleportTimer <= 8f || !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
-        if (ZoneSystem.instance.FindFloor(m_teleportTargetPos, out float height))
-        {
-            m_teleportTimer = 0f;
-            m_teleporting = false;
-            transform.position = new Vector3(m_teleportTargetPos.x, height, m_teleportTargetPos.z);
-        }
-        else transform.position = m_teleportFromPos;
+        if (!ZoneSystem.instance.FindFloor(m_teleportTargetPos, out float height)) return;
+        m_teleportTimer = 0f;
+        m_teleporting = false;
+        transform.position = new Vector3(m_teleportTargetPos.x, height, m_teleportTargetPos.z);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -126,7 +126,11 @@ public class Localization
     /// <summary>The texts of each language the game ships, keyed without the leading '$'.</summary>
     public static readonly Dictionary<string, Dictionary<string, string>> Languages = new Dictionary<string, Dictionary<string, string>>
     {
-        ["English"] = new Dictionary<string, string> { ["KEY_Use"] = "E", ["msg_blocked"] = "Blocked", ["msg_noteleport"] = "You can't teleport with that", ["msg_blockedbyboss"] = "Blocked by boss" },
+        ["English"] = new Dictionary<string, string>
+        {
+            ["KEY_Use"] = "E", ["msg_blocked"] = "Blocked", ["msg_noteleport"] = "You can't teleport with that", ["msg_blockedbyboss"] = "Blocked by boss",
+            ["piece_portal"] = "Portal", ["piece_portal_tag"] = "Tag", ["piece_portal_connected"] = "Connected", ["piece_portal_unconnected"] = "Not connected"
+        },
     };
 
     [MethodImpl(MethodImplOptions.NoInlining)]

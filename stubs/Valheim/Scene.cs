@@ -86,13 +86,44 @@ public static class GameScene
         Child(karve, "piece_chest").AddComponent<Container>();
         karve.AddComponent<Ship>().m_floatCollider = hull;
 
+        return new List<GameObject> { player, karve, Portal() };
+    }
+
+    /// <summary>The wooden portal: its model, and the target-found effect of sparks, flames, glow and light.</summary>
+    private static GameObject Portal()
+    {
+        var fire = new Color(1f, 0.55f, 0.15f);
         GameObject portal = Engine.Asset("portal_wood");
         portal.layer = LayerMask.NameToLayer("piece");
         portal.AddComponent<ZNetView>();
         portal.AddComponent<BoxCollider>().size = new Vector3(3f, 4f, 0.5f);
-        GameObject glow = Child(portal, "TargetFound");
+        var model = Child(portal, "model").AddComponent<Renderer>();
+        model.sharedMaterial = new Material("portal_wood", "_EmissionColor");
+
+        GameObject found = Child(portal, "TargetFound");
+        found.transform.localPosition = Vector3.up * 2f;
+        EffectFade fade = found.AddComponent<EffectFade>();
+        ParticleSystem sparks = Child(found, "Sparks").AddComponent<ParticleSystem>();
+        sparks.startColor = new ParticleSystem.MinMaxGradient(fire, Color.white);
+        sparks.gameObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material("portal_sparcs", "_TintColor");
+        ParticleSystem flames = Child(found, "Flames").AddComponent<ParticleSystem>();
+        flames.startColor = new ParticleSystem.MinMaxGradient(fire);
+        flames.shapeRadius = 1.2f;
+        var flame = new Material("portal_flame", "_Color") { shaderKeywords = new[] { "_COLOROVERLAY_ON" } };
+        flames.gameObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = flame;
+        var glow = Child(found, "Glow").AddComponent<Renderer>();
+        glow.sharedMaterial = new Material("portal_glow", "_Color", "_EmissionColor");
+        glow.sharedMaterial.SetColor(Shader.PropertyToID("_EmissionColor"), fire);
+        Light light = Child(found, "Light").AddComponent<Light>();
+        light.color = fire;
+        light.intensity = 2f;
+
+        GameObject connected = Engine.Asset("vfx_portal_connected");
+        connected.AddComponent<Light>().color = fire;
         TeleportWorld teleport = portal.AddComponent<TeleportWorld>();
-        teleport.m_target_found = glow.AddComponent<EffectFade>();
-        return new List<GameObject> { player, karve, portal };
+        teleport.m_model = model;
+        teleport.m_target_found = fade;
+        teleport.m_connected.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = connected } };
+        return portal;
     }
 }
