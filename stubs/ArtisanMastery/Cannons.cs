@@ -42,6 +42,33 @@ namespace Artisan_Mastery
             if (!_hostNview || !_hostNview.IsValid()) return;
             _hostNview.Register<string, float>("DO_CannonCooldown", RPC_Cooldown);
             _hostNview.Register<Vector3, Quaternion, string>("DO_CannonFireFx", RPC_FireFx);
+            _hostNview.Register<string, int, long>("DO_CannonFire", RPC_Fire);
+        }
+
+        /// <summary>A player fires a barrel with an ammunition from the pack; the ship's owner fires it.</summary>
+        public bool FireCannon(Player player, string cannon, int ammo)
+        {
+            EnsureDefaultAmmoProfiles();
+            AmmoProfile profile = GetAmmoProfile(ammo);
+            ItemDrop.ItemData ball = profile == null ? null : player.GetInventory().GetAllItems().Find(item => item.m_dropPrefab && item.m_dropPrefab.name == profile.AmmoItemPrefabName);
+            if (ball == null) return false;
+            player.GetInventory().RemoveItem(ball, 1);
+            _hostNview.InvokeRPC(_hostNview.GetZDO().GetOwner(), "DO_CannonFire", cannon, ammo, player.GetPlayerID());
+            return true;
+        }
+
+        private void RPC_Fire(long sender, string cannon, int ammo, long playerID)
+        {
+            Transform barrel = FindCannonTransform(cannon), muzzle = FindMuzzle(barrel);
+            AmmoProfile profile = GetAmmoProfile(ammo);
+            if (!_hostNview.IsOwner() || !muzzle || profile == null || _serverNextFireTime.TryGetValue(cannon, out float ready) && Time.time < ready) return;
+            _serverNextFireTime[cannon] = Time.time + CooldownSeconds;
+            Vector3 direction = ComputeWorldDirection(barrel, cannon, profile.PitchDegrees, 0f);
+            Quaternion rotation = Quaternion.LookRotation(direction);
+            Character owner = CannonFireConfig.UseOwnerGetter?.Invoke() ?? UseOwnerFromPlayer ? Player.GetPlayer(playerID) : null;
+            SpawnProjectileServer(muzzle.position + direction * SpawnForwardOffset, rotation, direction * profile.Speed, profile.ProjectilePrefabName, owner, cannon, playerID);
+            SpawnFireFxEverybody(muzzle.position, rotation, profile.FireFxPrefabName);
+            TriggerCooldownVisualEverybody(cannon, CooldownSeconds);
         }
 
         public Transform FindCannonTransform(string name) => string.IsNullOrEmpty(name) ? null : transform.Find(CannonRootPath + "/" + name);

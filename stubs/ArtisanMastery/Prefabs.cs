@@ -35,7 +35,7 @@ namespace Artisan_Mastery
                 shot.AddComponent<ZNetView>();
                 Projectile projectile = shot.AddComponent<Projectile>();
                 projectile.m_damage = new HitData.DamageTypes { m_blunt = damage };
-                projectile.m_aoe = kind == "bomb" ? 0f : 1.5f;
+                projectile.m_aoe = kind == "bomb" ? 0.5f : 1.5f;
                 projectile.m_ttl = 6f;
                 projectile.m_attackForce = 60f;
                 projectile.m_canHitWater = true;
@@ -67,6 +67,7 @@ namespace Artisan_Mastery
             galleon.AddComponent<ZNetView>();
             galleon.AddComponent<Rigidbody>();
             galleon.AddComponent<ZSyncTransform>();
+            galleon.AddComponent<WearNTear>().m_health = 1000f;
             var hull = Child(galleon, "FloatCollider", Vector3.zero, vehicle).AddComponent<BoxCollider>();
             hull.size = new Vector3(7f, 3f, 26f);
             hull.isTrigger = true;

@@ -229,12 +229,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects)
     {
         if (!m_nview.IsValid() || IsDead()) return;
-        float scale = IsPlayer() ? 1f : Game.instance.GetDifficultyDamageScaleEnemy(transform.position);
-        Character attacker = hit.GetAttacker();
-        float rate = attacker && attacker.IsPlayer() ? Game.m_playerDamageRate : 1f;
-        float health = GetHealth() - hit.GetTotalDamage() * scale * rate;
+        // Enemies take less the more players are near, and as the world's player damage rate says.
+        float scale = IsPlayer() ? 1f : Game.instance.GetDifficultyDamageScaleEnemy(transform.position) * Game.m_playerDamageRate;
+        float health = GetHealth() - hit.GetTotalDamage() * scale;
         SetHealth(health);
-        if (health <= 0f) OnDeath();
+        if (GetHealth() <= 0f) OnDeath();
     }
 
     public void SetHealth(float health) => m_nview.GetZDO().Set(ZDOVars.s_health, Mathf.Max(0f, health));

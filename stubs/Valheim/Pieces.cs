@@ -384,7 +384,7 @@ public class Projectile : MonoBehaviour
             IDestructible target = FindHitObject(collider).GetComponent<IDestructible>();
             if (target != null) target.Damage(MakeHit(hitPoint, collider));
         }
-        if (m_spawnOnHit) Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
+        if (m_spawnOnHit) Instantiate(m_spawnOnHit, transform.position, Quaternion.identity);
         ZNetScene.instance.Destroy(gameObject);
     }
 

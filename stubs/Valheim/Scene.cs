@@ -63,7 +63,7 @@ public static class GameScene
         return child;
     }
 
-    /// <summary>The game's own prefabs that the mods name: the player, a Karve and the wooden portal.</summary>
+    /// <summary>The game's own prefabs: the player, a Karve, the wooden portal, a club and creatures.</summary>
     private static List<GameObject> Prefabs()
     {
         GameObject player = Engine.Asset("Player");
@@ -86,7 +86,29 @@ public static class GameScene
         Child(karve, "piece_chest").AddComponent<Container>();
         karve.AddComponent<Ship>().m_floatCollider = hull;
 
-        return new List<GameObject> { player, karve, Portal() };
+        GameObject club = Engine.Asset("Club");
+        club.AddComponent<ZNetView>();
+        club.AddComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_blunt = 12f;
+        var built = new List<GameObject> { player, karve, Portal(), club };
+        foreach ((string name, float health, bool boss, float radius) in new[] { ("Serpent", 800f, false, 1f), ("Boar", 20f, false, 0.5f), ("Greydwarf", 40f, false, 0.4f), ("Eikthyr", 800f, true, 1.2f) })
+        {
+            GameObject creature = Engine.Asset(name);
+            creature.layer = LayerMask.NameToLayer("character");
+            creature.AddComponent<ZNetView>();
+            creature.AddComponent<Rigidbody>().isKinematic = true;
+            CapsuleCollider shape = creature.AddComponent<CapsuleCollider>();
+            shape.radius = radius;
+            shape.height = radius * 3f;
+            shape.center = Vector3.up * radius * 1.5f;
+            Character character = name == "Greydwarf" ? creature.AddComponent<Humanoid>() : creature.AddComponent<Character>();
+            character.m_name = "$enemy_" + name.ToLowerInvariant();
+            character.m_health = health;
+            character.m_boss = boss;
+            character.m_staggerTime = 1f;
+            if (character is Humanoid humanoid) humanoid.m_defaultItems = new[] { club };
+            built.Add(creature);
+        }
+        return built;
     }
 
     /// <summary>The wooden portal: its model, and the target-found effect of sparks, flames, glow and light.</summary>

@@ -338,7 +338,11 @@ public class ZNetScene : MonoBehaviour
     {
         if (!ZNet.instance || ZDOMan.instance == null) return;
         foreach (KeyValuePair<ZDO, ZNetView> pair in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
-            if (pair.Value && ZDOMan.instance.GetZDO(pair.Key.m_uid) != pair.Key) { m_instances.Remove(pair.Key); UnityEngine.Object.Destroy(pair.Value.gameObject); }
+        {
+            if (pair.Value && ZDOMan.instance.GetZDO(pair.Key.m_uid) == pair.Key) continue;
+            m_instances.Remove(pair.Key);
+            if (pair.Value) UnityEngine.Object.Destroy(pair.Value.gameObject);
+        }
         var near = new List<ZDO>();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), new SimulationDistance(ZoneSystem.ActiveArea, 0, false), near);
         foreach (ZDO zdo in near)
