@@ -30,6 +30,8 @@ public abstract class WorldTest : IDisposable
         Player.m_localPlayer.transform.position = new Vector3(0f, 32f, 0f);
         Localization.instance.SetupLanguage("English");
         TextInput.instance.Hide();
+        Player.m_localPlayer.GetInventory().GetAllItems().Clear();
+        Player.m_localPlayer.SetDoodadController(null);
         Game.m_worldLevel = 0;
         Game.m_playerDamageRate = 1f;
         Host.Run(1);

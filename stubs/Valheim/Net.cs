@@ -51,7 +51,11 @@ public class PeerSocket : ISocket
     /// <summary>A routed call from sender to target arrives on this connection: sent by the other
     /// machine itself, or relayed by the server.</summary>
     public static void CallRouted(ZNetPeer peer, long sender, long target, string method, params object[] parameters) =>
-        Call(peer, "RoutedRPC", ZRoutedRpc.Pack(sender, target, ZDOID.None, method, parameters));
+        CallRouted(peer, sender, target, ZDOID.None, method, parameters);
+
+    /// <summary>A routed call to the object of a ZDO arrives on this connection.</summary>
+    public static void CallRouted(ZNetPeer peer, long sender, long target, ZDOID zdo, string method, params object[] parameters) =>
+        Call(peer, "RoutedRPC", ZRoutedRpc.Pack(sender, target, zdo, method, parameters));
 
     /// <summary>The arguments of every routed call named method that went out on this connection.</summary>
     public List<ZPackage> Routed(string method)
