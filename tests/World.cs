@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Artisan_Mastery;
 using BepInEx.Logging;
 using PassiveTree;
@@ -25,6 +26,7 @@ public abstract class WorldTest : IDisposable
 {
     public void Dispose()
     {
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers().ToArray()) ZNet.instance.Disconnect(peer);
         foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
             if (view.gameObject != Player.m_localPlayer.gameObject) ZNetScene.instance.Destroy(view.gameObject);
         Player.m_localPlayer.transform.position = new Vector3(0f, 32f, 0f);
@@ -45,6 +47,9 @@ public sealed class World : IDisposable
 
     public World()
     {
+        // The user turned on the network diagnostics.
+        Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "calvetro.jalnetix.cfg"), "[Network - Diagnostics]\nEnable Diagnostics = true\n");
         BepInEx.Logging.Logger.Listeners.Add(new Listener(Log));
         Host.Load(Root, new[] { typeof(Jotunn.Main).Assembly, typeof(Artisan_MasteryPlugin).Assembly, typeof(PathOfValheimanPlugin).Assembly, typeof(JalneTix.Plugin).Assembly });
         GameScene.Start();
