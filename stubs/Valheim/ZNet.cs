@@ -47,6 +47,7 @@ public class ZNet : MonoBehaviour
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(session);
         m_connectionStatus = m_isServer ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
+        ZSteamSocket.RegisterGlobalCallbacks();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -64,9 +65,6 @@ public class ZNet : MonoBehaviour
         m_netTime += dt;
         if (Player.m_localPlayer) m_referencePosition = Player.m_localPlayer.transform.position;
         m_zdoMan.Update(dt);
-        m_periodicSendTimer += dt;
-        if (m_periodicSendTimer < 2f) return;
-        m_periodicSendTimer = 0f;
         SendPeriodicData(dt);
     }
 
@@ -169,6 +167,9 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SendPeriodicData(float dt)
     {
+        m_periodicSendTimer += dt;
+        if (m_periodicSendTimer < 2f) return;
+        m_periodicSendTimer = 0f;
         if (!m_isServer)
         {
             GetServerRPC()?.Invoke("RefPos", m_referencePosition, m_publicReferencePosition);
