@@ -148,7 +148,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
-    protected virtual void FixedUpdate()
+    private void OnEnable() => MonoUpdaters.Characters.Add(this);
+    private void OnDisable() => MonoUpdaters.Characters.Remove(this);
+
+    internal void CustomFixedUpdate()
     {
         if (m_staggerTimer > 0f) m_staggerTimer -= Time.fixedDeltaTime;
         if (m_body) ApplyGroundForce(Time.fixedDeltaTime);

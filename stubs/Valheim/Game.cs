@@ -56,6 +56,21 @@ public class Game : MonoBehaviour
     }
 }
 
+/// <summary>Runs the fixed step of ships, then of the objects that sync their pose, then of characters.</summary>
+public class MonoUpdaters : MonoBehaviour
+{
+    internal static readonly List<Ship> Ships = new List<Ship>();
+    internal static readonly List<ZSyncTransform> Syncs = new List<ZSyncTransform>();
+    internal static readonly List<Character> Characters = new List<Character>();
+
+    private void FixedUpdate()
+    {
+        foreach (Ship ship in Ships.ToArray()) ship.CustomFixedUpdate(Time.fixedDeltaTime);
+        foreach (ZSyncTransform sync in Syncs.ToArray()) sync.CustomFixedUpdate();
+        foreach (Character character in Characters.ToArray()) character.CustomFixedUpdate();
+    }
+}
+
 public class ZoneSystem : MonoBehaviour
 {
     public const float ZoneSize = 64f;

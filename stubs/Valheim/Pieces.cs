@@ -228,7 +228,8 @@ public class Ship : MonoBehaviour
         m_body = GetComponent<Rigidbody>();
     }
 
-    private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
+    private void OnEnable() => MonoUpdaters.Ships.Add(this);
+    private void OnDisable() => MonoUpdaters.Ships.Remove(this);
 
     public Speed GetSpeedSetting() => m_speed;
 

@@ -30,6 +30,7 @@ public static class GameScene
         main.AddComponent<Game>().m_portalPrefabs.Add(prefabs.Find(prefab => prefab.name == "portal_wood"));
         main.AddComponent<ZoneSystem>();
         main.AddComponent<RandEventSystem>();
+        main.AddComponent<MonoUpdaters>();
         Add("_Minimap").AddComponent<Minimap>();
         GameObject hud = Add("_Hud");
         hud.AddComponent<Hud>();

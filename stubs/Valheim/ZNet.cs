@@ -373,11 +373,14 @@ public class ZSyncTransform : MonoBehaviour
         m_body = GetComponent<Rigidbody>();
     }
 
-    private void FixedUpdate()
+    private void OnEnable() => MonoUpdaters.Syncs.Add(this);
+    private void OnDisable() => MonoUpdaters.Syncs.Remove(this);
+
+    internal void CustomFixedUpdate()
     {
         if (!m_nview.IsValid()) return;
+        ClientSync(Time.fixedDeltaTime);
         if (m_nview.IsOwner()) OwnerSync();
-        else ClientSync(Time.fixedDeltaTime);
     }
 
     /// <summary>Writes this object's pose and velocity into its ZDO.</summary>
@@ -397,10 +400,11 @@ public class ZSyncTransform : MonoBehaviour
         else zdo.Set(ZDOVars.s_velHash, m_body.linearVelocity);
     }
 
-    /// <summary>Moves this object to the pose in its ZDO.</summary>
+    /// <summary>Where another instance owns this object, moves it to the pose in its ZDO.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClientSync(float dt)
     {
+        if (m_nview.IsOwner()) return;
         ZDO zdo = m_nview.GetZDO();
         if (m_syncPosition) transform.position = zdo.GetPosition();
         if (m_syncRotation) transform.rotation = zdo.GetRotation();
