@@ -29,7 +29,7 @@ namespace Artisan_Mastery
     {
         public static void Postfix(ZNetScene __instance)
         {
-            foreach (GameObject prefab in Prefabs.All()) __instance.AddPrefab(prefab);
+            foreach (GameObject prefab in Prefabs.All(__instance)) __instance.AddPrefab(prefab);
         }
     }
 

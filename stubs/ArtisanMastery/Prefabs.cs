@@ -1,7 +1,8 @@
 /*
  * Stand-in for Artisan Mastery's prefabs: the galleon (hull, deck, helm, hold, mark, anchor lever
- * and cannons with muzzles), the five cannonball items with their projectiles, and the bomb's
- * blast. They are built once as assets and registered with every new scene.
+ * and cannons with muzzles), the five cannonball items with their projectiles, the bomb's blast,
+ * the floating shipwrecks, the sea folk that live around them and the galleon draughts. They are
+ * built once as assets and registered with every new scene.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,11 +13,40 @@ namespace Artisan_Mastery
     {
         private static List<GameObject> all;
 
-        internal static IEnumerable<GameObject> All() => all ??= Build();
+        internal static IEnumerable<GameObject> All(ZNetScene scene) => all ??= Build(scene);
 
-        private static List<GameObject> Build()
+        private static List<GameObject> Build(ZNetScene scene)
         {
             var built = new List<GameObject> { Galleon() };
+            foreach (string part in new[] { "Full", "Front", "Back" })
+            {
+                GameObject wreck = Engine.Asset("ShipwreckFloatingShip" + part + "_DO");
+                wreck.AddComponent<ZNetView>();
+                wreck.AddComponent<Destructible>().m_health = 500f;
+                built.Add(wreck);
+            }
+            foreach (string folk in new[] { "CatFish_RtD", "Reptile_RtD", "MirLizard_RtD", "MirRake_RtD" })
+            {
+                GameObject creature = Engine.Asset(folk);
+                creature.layer = LayerMask.NameToLayer("character");
+                creature.AddComponent<ZNetView>();
+                creature.AddComponent<Rigidbody>().isKinematic = true;
+                CapsuleCollider shape = creature.AddComponent<CapsuleCollider>();
+                shape.center = Vector3.up;
+                Humanoid humanoid = creature.AddComponent<Humanoid>();
+                humanoid.m_name = "$enemy_" + folk.ToLowerInvariant();
+                humanoid.m_health = 60f;
+                humanoid.m_defaultItems = new[] { scene.GetPrefab("Club") };
+                creature.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = scene.GetPrefab("Club") });
+                built.Add(creature);
+            }
+            foreach (string draught in new[] { "Hull", "Sail", "Cannon", "Nest", "Lantern", "Brazier", "Bell", "Barrel", "Anvil", "Cartography", "Anchor", "Seating", "Quarters", "Boarding", "Mist", "Repair" })
+            {
+                GameObject item = Engine.Asset("DraughtShip" + draught + "_DO");
+                item.AddComponent<ZNetView>();
+                item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_draught_" + draught.ToLowerInvariant() + "_DO";
+                built.Add(item);
+            }
             GameObject blast = Engine.Asset("aoe_cannonball_bomb_DO");
             blast.AddComponent<ZNetView>();
             Aoe aoe = blast.AddComponent<Aoe>();

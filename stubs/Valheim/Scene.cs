@@ -106,7 +106,11 @@ public static class GameScene
             character.m_health = health;
             character.m_boss = boss;
             character.m_staggerTime = 1f;
-            if (character is Humanoid humanoid) humanoid.m_defaultItems = new[] { club };
+            if (character is Humanoid humanoid)
+            {
+                humanoid.m_defaultItems = new[] { club };
+                creature.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = club });
+            }
             built.Add(creature);
         }
         return built;
