@@ -129,9 +129,7 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => inFixed ? fixedClock : clock;
         public static float unscaledTime => (float)unscaled;
-        public static float fixedTime => (float)fixedClock;
         public static double fixedTimeAsDouble => fixedClock;
-        public static float realtimeSinceStartup => (float)unscaled;
         public static double realtimeSinceStartupAsDouble => unscaled;
 
         internal static void Advance(float delta)

@@ -48,8 +48,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object target) => Destroy(target);
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -371,8 +369,6 @@ namespace UnityEngine
         }
 
         public void Invoke(string methodName, float time) => Engine.Schedule(this, methodName, time);
-
-        public void CancelInvoke() => Engine.Cancel(this);
     }
 
     public class Transform : Component, IEnumerable
@@ -384,7 +380,6 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
         public Transform root => parent is null ? this : parent.root;
-        public int childCount => children.Count;
 
         public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
         public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value; }
@@ -444,8 +439,6 @@ namespace UnityEngine
             if (worldPositionStays) SetPositionAndRotation(worldPosition, worldRotation);
             if (parent is not null && gameObject.InScene && Engine.copying == 0) gameObject.Wake();
         }
-
-        public Transform GetChild(int index) => children[index];
 
         /// <summary>Finds a descendant by a path of child names separated by '/'.</summary>
         public Transform Find(string path)

@@ -39,7 +39,6 @@ namespace UnityEngine
         };
 
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Layers, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Layers.Length ? Layers[layer] : "";
 
         public static int GetMask(params string[] names)
         {
@@ -208,7 +207,6 @@ namespace UnityEngine
         public Vector3 linearVelocity, angularVelocity;
         public bool useGravity = true;
         public bool isKinematic;
-        public float mass = 1f;
 
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set { transform.position = value; sleeping = false; } }
@@ -216,8 +214,6 @@ namespace UnityEngine
 
         public bool IsSleeping() => sleeping;
         public void Sleep() { sleeping = true; linearVelocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
-        public void AddForce(Vector3 force) { linearVelocity += force / mass; sleeping = false; }
     }
 
     public static class Physics

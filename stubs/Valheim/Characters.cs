@@ -62,12 +62,6 @@ public class HitData
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public void SetAttacker(Character attacker) => m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None;
 
-    public Character GetAttacker()
-    {
-        GameObject attacker = ZNetScene.instance ? ZNetScene.instance.FindInstance(m_attacker) : null;
-        return attacker ? attacker.GetComponent<Character>() : null;
-    }
-
     /// <summary>Armour takes off its value, or half the damage when the damage is under twice the armour.</summary>
     public void ApplyArmor(float armor)
     {
@@ -157,8 +151,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_body) ApplyGroundForce(Time.fixedDeltaTime);
     }
 
-    public static List<Character> GetAllCharacters() => s_characters;
-
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
         foreach (Character character in s_characters)
@@ -195,12 +187,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         m_lastGroundBody = body;
         m_groundContact = onGround;
-    }
-
-    public void SetAttached(bool attached, Rigidbody body = null)
-    {
-        m_attached = attached;
-        m_lastAttachBody = body;
     }
 
     /// <summary>Sends the hit to the character's owner.</summary>
@@ -281,7 +267,6 @@ public class Player : Humanoid
     public string m_playerName = "Viking";
     private long m_playerID;
     private IDoodadController m_doodadController;
-    private GameObject m_hovering;
     private bool m_teleporting;
     private bool m_distantTeleport;
     private float m_teleportTimer;
@@ -326,9 +311,6 @@ public class Player : Humanoid
 
     public IDoodadController GetDoodadController() => m_doodadController;
     public void SetDoodadController(IDoodadController controller) => m_doodadController = controller;
-    public GameObject GetHoverObject() => m_hovering;
-    /// <summary>Looks at an object, as the crosshair does.</summary>
-    public void SetHoverObject(GameObject target) => m_hovering = target;
 
     /// <summary>Uses what the player looks at.</summary>
     public bool Interact(GameObject target, bool hold, bool alt)

@@ -255,7 +255,6 @@ public class ZDO
     public ushort OwnerRevision { get; set; }
     public uint DataRevision { get; set; }
     public bool Persistent { get; set; } = true;
-    public bool Distant { get; set; }
 
     public int GetPrefab() => prefab;
     public void SetPrefab(int hash) { if (prefab != hash) { prefab = hash; IncreaseDataRevision(); } }
@@ -315,7 +314,6 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => ZDOExtraData.TryGet(ZDOExtraData.Strings, m_uid, hash, out string value) ? value : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.TryGet(ZDOExtraData.Vec3s, m_uid, hash, out Vector3 value) ? value : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => ZDOExtraData.TryGet(ZDOExtraData.Quats, m_uid, hash, out Quaternion value) ? value : defaultValue;
 
     public ZDOID GetZDOID(KeyValuePair<int, int> hashes)
     {

@@ -22,7 +22,6 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static int m_worldLevel;
     public static float m_playerDamageRate = 1f;
-    public static float m_enemySpeedSize = 1f;
     /// <summary>Extra damage enemies take per nearby player beyond the first, as the world's setting says.</summary>
     public static float m_difficultyScaleRange = 0.3f;
 
@@ -78,7 +77,6 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
 
     public float m_waterLevel = 30f;
-    public int m_activeArea = ActiveArea;
     private readonly Dictionary<GlobalKeys, float> m_globalKeys = new Dictionary<GlobalKeys, float>();
 
     private void Awake() => instance = this;
@@ -108,8 +106,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.ContainsKey(key);
     public bool GetGlobalKey(GlobalKeys key, out float value) => m_globalKeys.TryGetValue(key, out value);
-    public void SetGlobalKey(GlobalKeys key, float value = 0f) => m_globalKeys[key] = value;
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
 }
 
 /// <summary>The world's terrain: a height function of x and z that the world is generated from.</summary>
@@ -198,9 +194,12 @@ public class Minimap : MonoBehaviour
     public readonly Dictionary<PinType, Sprite> m_icons = new Dictionary<PinType, Sprite>();
     /// <summary>How often the map has redrawn its pins.</summary>
     public int m_pinRedraws;
+#pragma warning disable CS0414 // Read by mods through reflection.
     private bool m_hasGenerated;
+#pragma warning restore CS0414
     private bool m_pinUpdateRequired;
-    private bool m_open;
+    /// <summary>Whether the large map is open; a run opens it.</summary>
+    public bool m_open;
     private readonly List<ZNet.PlayerInfo> m_tempPlayerInfo = new List<ZNet.PlayerInfo>();
     private readonly Dictionary<ZDOID, PinData> m_playerPins = new Dictionary<ZDOID, PinData>();
 
@@ -223,7 +222,6 @@ public class Minimap : MonoBehaviour
     }
 
     public static bool IsOpen() => instance && instance.m_open;
-    public void SetOpen(bool open) => m_open = open;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
     {
@@ -291,8 +289,6 @@ public class Hud : MonoBehaviour
     public GameObject m_shipHudRoot;
     public GameObject m_shipControlsRoot;
     public TextMeshProUGUI m_hoverName;
-    /// <summary>The hover text of what the local player looks at, as shown.</summary>
-    public string m_hoverText = "";
 
     private void Awake()
     {
@@ -314,10 +310,6 @@ public class Hud : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!player) return;
         UpdateShipHud(player, Time.deltaTime);
-        GameObject hovering = player.GetHoverObject();
-        Hoverable hoverable = hovering ? hovering.GetComponentInParent<Hoverable>() : null;
-        m_hoverName.text = hoverable?.GetHoverName() ?? "";
-        m_hoverText = hoverable?.GetHoverText() ?? "";
     }
 
     /// <summary>The ship panel shows while the player steers a ship.</summary>

@@ -81,12 +81,9 @@ public class ZRpc : IDisposable
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
-
     public void Register(string name, Action<ZRpc> handler) => m_functions[name.GetStableHashCode()] = handler;
     public void Register<T>(string name, Action<ZRpc, T> handler) => m_functions[name.GetStableHashCode()] = handler;
     public void Register<T1, T2>(string name, Action<ZRpc, T1, T2> handler) => m_functions[name.GetStableHashCode()] = handler;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {

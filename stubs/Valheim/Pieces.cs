@@ -165,7 +165,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
 
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
-    public void SetInUse(bool inUse) => m_inUse = inUse;
 
     private bool CheckAccess(long playerID) => !m_privateChest || m_nview.GetZDO().GetLong(ZDOVars.s_user, playerID) == playerID;
 
@@ -230,8 +229,6 @@ public class Ship : MonoBehaviour
 
     private void OnEnable() => MonoUpdaters.Ships.Add(this);
     private void OnDisable() => MonoUpdaters.Ships.Remove(this);
-
-    public Speed GetSpeedSetting() => m_speed;
 
     /// <summary>On the owner: takes the helm's orders from the ZDO, floats at the water level and
     /// moves and turns by them.</summary>
@@ -504,7 +501,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable, TextReceiver
 {
     private static readonly int EmissionColor = Shader.PropertyToID("_EmissionColor");
 
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public bool m_allowAllItems;
     public Color m_colorTargetfound = new Color(1f, 0.6f, 0.2f);

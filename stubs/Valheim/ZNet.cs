@@ -200,7 +200,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsReferencePositionPublic() => m_publicReferencePosition;
     public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetReferencePosition(Vector3 position) => m_referencePosition = position;
 
     /// <summary>The players of the last list whose position is public, without the local one.</summary>
     public void GetOtherPublicPlayers(List<PlayerInfo> playerList)
@@ -245,7 +244,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && ZDOMan.instance?.GetZDO(m_zdo.m_uid) == m_zdo;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
 
     public void Register(string name, Action<long> handler) => m_functions[name.GetStableHashCode()] = handler;
