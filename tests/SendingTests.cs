@@ -37,27 +37,6 @@ public class SendingTests : WorldTest
         return zdo;
     }
 
-    /// <summary>Each ZDOData package sent to a peer: its size and the ids in it, in order.</summary>
-    private static List<(int Size, List<ZDOID> Ids)> Received(ZNetPeer peer)
-    {
-        var found = new List<(int, List<ZDOID>)>();
-        foreach (ZPackage package in ((PeerSocket)peer.m_socket).Sent)
-        {
-            package.SetPos(0);
-            if (package.ReadInt() != "ZDOData".GetStableHashCode()) continue;
-            ZPackage data = package.ReadPackage();
-            var ids = new List<ZDOID>();
-            for (int invalid = data.ReadInt(); invalid > 0; invalid--) data.ReadZDOID();
-            for (ZDOID id = data.ReadZDOID(); !id.IsNone(); id = data.ReadZDOID())
-            {
-                ids.Add(id);
-                data.ReadUShort(); data.ReadUInt(); data.ReadLong(); data.ReadVector3(); data.ReadByteArray();
-            }
-            found.Add((data.Size(), ids));
-        }
-        return found;
-    }
-
     [Fact]
     public void SchedulerPacesPassesRoundRobin()
     {
@@ -107,15 +86,15 @@ public class SendingTests : WorldTest
         Host.Run(10);
 
         // 20480 bytes less the 15000 queued leave room for one package of about 5480 bytes.
-        Assert.InRange(Received(backlog)[0].Size, 5480, 5480 + 200);
-        List<ZDOID> seen = Received(roamer).SelectMany(package => package.Ids).ToList();
+        Assert.InRange(World.Received(backlog)[0].Size, 5480, 5480 + 200);
+        List<ZDOID> seen = World.Received(roamer).SelectMany(package => package.Ids).ToList();
         Assert.Contains(nearCharacter.m_uid, seen);
         Assert.DoesNotContain(nearRefPos.m_uid, seen);
 
         // A character the peer does not own leaves the interest at its reference position.
         character.SetOwner(ZDOMan.GetSessionID());
         Host.Run(10);
-        Assert.Contains(nearRefPos.m_uid, Received(roamer).SelectMany(package => package.Ids));
+        Assert.Contains(nearRefPos.m_uid, World.Received(roamer).SelectMany(package => package.Ids));
     }
 
     [Fact]
@@ -127,7 +106,7 @@ public class SendingTests : WorldTest
         ZDO player = Zdo("Player", new Vector3(-5f, 30f, 900f));
         ZDO rock = Zdo("Rock", new Vector3(0f, 30f, 901f));
         Host.Run(3);
-        Assert.Equal(new[] { player.m_uid, ship.m_uid, creature.m_uid, rock.m_uid }, Received(peer)[0].Ids);
+        Assert.Equal(new[] { player.m_uid, ship.m_uid, creature.m_uid, rock.m_uid }, World.Received(peer)[0].Ids);
     }
 
     [Fact]
@@ -149,7 +128,7 @@ public class SendingTests : WorldTest
 
         foreach (ZDO zdo in new[] { bystander, riders[1], ship }) zdo.Set("tick", 1);
         Host.Run(5);
-        Assert.Equal(new[] { ship.m_uid, riders[1].m_uid, bystander.m_uid }, Received(rider).Last().Ids);
+        Assert.Equal(new[] { ship.m_uid, riders[1].m_uid, bystander.m_uid }, World.Received(rider).Last().Ids);
     }
 
     [Fact]
@@ -159,12 +138,12 @@ public class SendingTests : WorldTest
         ((PeerSocket)peer.m_socket).Queued = 20480 - 200;
         ZDO[] busy = Enumerable.Range(0, 3).Select(i => Zdo("Serpent", new Vector3(900f + i, 30f, 0f))).ToArray();
         ZDO waiting = Zdo("Rock", new Vector3(915f, 30f, 0f));
-        for (int frame = 0; frame < 40 && !Received(peer).Any(package => package.Ids.Contains(waiting.m_uid)); frame++)
+        for (int frame = 0; frame < 40 && !World.Received(peer).Any(package => package.Ids.Contains(waiting.m_uid)); frame++)
         {
             foreach (ZDO zdo in busy) zdo.Set("tick", frame);
             Host.Run(1);
         }
-        Assert.Contains(Received(peer), package => package.Ids.FirstOrDefault() == waiting.m_uid);
+        Assert.Contains(World.Received(peer), package => package.Ids.FirstOrDefault() == waiting.m_uid);
     }
 
     [Fact]
@@ -178,10 +157,10 @@ public class SendingTests : WorldTest
             int lines = world.Log.Count;
             Host.Run(505);
 
-            int bytes = Received(peer).Sum(package => package.Size + 8);
+            int bytes = World.Received(peer).Sum(package => package.Size + 8);
             Match line = world.Log.Skip(lines).Select(text => Regex.Match(text,
                 @"ZDO peer=61 peers=1 passes/s=[\d.]+ packets=(\d+) bytes/s=(\d+) socketQueue=0B forced=0 invalid=0 clientChanges=0")).Single(match => match.Success);
-            Assert.Equal(Received(peer).Count, int.Parse(line.Groups[1].Value));
+            Assert.Equal(World.Received(peer).Count, int.Parse(line.Groups[1].Value));
             Assert.InRange(double.Parse(line.Groups[2].Value, CultureInfo.InvariantCulture), bytes / 10.02 - 1, bytes / 10.0 + 1);
         }
     }

@@ -122,14 +122,19 @@ public class SyncTests : WorldTest
                 ZDO ship = Zdo(World.Galleon(new Vector3(0f, 30f, 0f)));
                 long server = ZDOMan.GetSessionID();
                 ZNetPeer helmsman = Crew(101L, new Vector3(0f, 31.5f, -5f), ship);
-                Crew(102L, new Vector3(0f, 31.5f, 5f), ship);
+                ZNetPeer passenger = Crew(102L, new Vector3(0f, 31.5f, 5f), ship);
                 Crew(103L, new Vector3(0f, 31.5f, 6f), ship);
                 ZNetPeer near = Crew(104L, new Vector3(60f, 30f, 0f)), far = Crew(105L, new Vector3(2000f, 30f, 2000f));
+                ship.SetOwner(102L);
+                Host.Run(15);
+                Assert.Equal(102L, ship.GetOwner());
 
+                // The helmsman gets the ship from the passenger who owned it; both are sent the change.
                 ship.Set(ZDOVars.s_user, 101000L);
                 Host.Run(15);
                 Assert.Equal(101L, ship.GetOwner());
-                Assert.Contains(world.Log, line => line.StartsWith($"Info Ship {ship.m_uid}: {server} -> 101 (helm) at r"));
+                Assert.Contains(world.Log, line => line.StartsWith($"Info Ship {ship.m_uid}: 102 -> 101 (helm) at r"));
+                Assert.True(World.Holds(helmsman, ship.m_uid, 101L) && World.Holds(passenger, ship.m_uid, 101L));
 
                 // The helmsman hands the ship away while still chosen: refused, the server's copy goes back.
                 ushort revision = ship.OwnerRevision;
@@ -163,7 +168,7 @@ public class SyncTests : WorldTest
     }
 
     [Fact]
-    public void ParkedShipIsClearedAndHeldStill()
+    public void ParkedShipIsHeldStillUntilAPeerStaysNear()
     {
         using (World.Load(server: true, dedicated: true))
         {
@@ -173,10 +178,17 @@ public class SyncTests : WorldTest
             zdo.Set(ZDOVars.s_forward, (int)Ship.Speed.Full);
             zdo.Set(ZDOVars.s_rudder, 0.5f);
             zdo.Set(ZDOVars.s_velHash, Vector3.forward);
-            Host.Run(50);
+            Host.Run(150);
 
             Assert.Equal((0L, 0, 0f, Vector3.zero), (zdo.GetLong(ZDOVars.s_user), zdo.GetInt(ZDOVars.s_forward), zdo.GetFloat(ZDOVars.s_rudder), zdo.GetVec3(ZDOVars.s_velHash, Vector3.one)));
             Assert.Equal(new Vector3(0f, 30f, 0f), ship.transform.position);
+            Assert.Equal(ZDOMan.GetSessionID(), zdo.GetOwner());
+
+            // A peer that stays near is given the ship by the next release pass.
+            ZNetPeer near = Crew(104L, new Vector3(30f, 30f, 0f));
+            Host.Run(150);
+            Assert.Equal(104L, zdo.GetOwner());
+            Assert.True(World.Holds(near, zdo.m_uid, 104L));
         }
     }
 }

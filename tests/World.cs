@@ -77,6 +77,33 @@ public sealed class World : IDisposable
         return galleon.GetComponent<Ship>();
     }
 
+    /// <summary>Each ZDOData package sent to a peer: its size and the ids in it, in order, with their owners.</summary>
+    public static List<(int Size, List<ZDOID> Ids, List<long> Owners)> Received(ZNetPeer peer)
+    {
+        var found = new List<(int, List<ZDOID>, List<long>)>();
+        foreach (ZPackage package in ((PeerSocket)peer.m_socket).Sent)
+        {
+            package.SetPos(0);
+            if (package.ReadInt() != "ZDOData".GetStableHashCode()) continue;
+            ZPackage data = package.ReadPackage();
+            var ids = new List<ZDOID>();
+            var owners = new List<long>();
+            for (int invalid = data.ReadInt(); invalid > 0; invalid--) data.ReadZDOID();
+            for (ZDOID id = data.ReadZDOID(); !id.IsNone(); id = data.ReadZDOID())
+            {
+                ids.Add(id);
+                data.ReadUShort(); data.ReadUInt();
+                owners.Add(data.ReadLong());
+                data.ReadVector3(); data.ReadByteArray();
+            }
+            found.Add((data.Size(), ids, owners));
+        }
+        return found;
+    }
+
+    /// <summary>True when a ZDOData package sent to the peer held the ZDO with that owner.</summary>
+    public static bool Holds(ZNetPeer peer, ZDOID id, long owner) => Received(peer).Any(package => package.Ids.Zip(package.Owners).Contains((id, owner)));
+
     /// <summary>Leaves the host world for a world of another role; disposing goes back to a host world.</summary>
     public static IDisposable Load(bool server, bool dedicated = false)
     {

@@ -43,7 +43,7 @@ public class WreckTests : WorldTest
     [Fact]
     public void SeaFolkGatherAtAnUnlootedWreck()
     {
-        Sailor(111L, new Vector3(500f, 30f, 500f));
+        ZNetPeer sailor = Sailor(111L, new Vector3(500f, 30f, 500f));
         var center = new Vector3(550f, 30f, 500f);
         ZDO wreck = World.Spawn("ShipwreckFloatingShipFull_DO", center).GetComponent<ZNetView>().GetZDO();
         Host.Run(60);
@@ -53,6 +53,7 @@ public class WreckTests : WorldTest
         foreach (ZDO one in folk)
         {
             Assert.Equal(111L, one.GetOwner());
+            Assert.True(World.Holds(sailor, one.m_uid, 111L));
             Assert.InRange(Flat(one.GetPosition(), center), 8f, 20.01f);
             Assert.True(ZoneSystem.instance.m_waterLevel - WorldGenerator.instance.GetHeight(one.GetPosition().x, one.GetPosition().z) >= 5f);
             Assert.All(folk.Where(other => other != one), other => Assert.True(Flat(one.GetPosition(), other.GetPosition()) >= 3f));

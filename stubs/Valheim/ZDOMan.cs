@@ -5,7 +5,9 @@
  * more than 10240 bytes, otherwise the ZDOs of the zones around the peer's reference point that
  * changed since the peer last got them (CreateSyncList, sorted by ServerSortSendZDOS) are packed
  * into one ZDOData package of up to 10240 bytes. RPC_ZDOData applies a received package entry by
- * entry: the ZDO looked up, then owner and data taken when their revisions are newer.
+ * entry: the ZDO looked up, then owner and data taken when their revisions are newer. On the
+ * server, Update also runs a release pass every 2 s (ReleaseZDOS) for its own session and for each
+ * peer's reference point.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -79,6 +81,7 @@ public class ZDOMan
     private readonly List<ZDO> m_tempSectorObjects = new List<ZDO>();
     private uint m_nextUid = 1;
     private float m_sendTimer;
+    private float m_releaseTimer;
 
     public ZDOMan(long sessionID)
     {
@@ -195,7 +198,17 @@ public class ZDOMan
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update(float dt)
     {
+        if (ZNet.instance && ZNet.instance.IsServer()) ReleaseZDOS(dt);
         SendZDOToPeers2(dt);
+    }
+
+    private void ReleaseZDOS(float dt)
+    {
+        m_releaseTimer += dt;
+        if (m_releaseTimer < 2f) return;
+        m_releaseTimer = 0f;
+        ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), s_sessionID);
+        foreach (ZDOPeer peer in m_peers.ToArray()) ReleaseNearbyZDOS(peer.m_peer.m_refPos, peer.m_peer.m_uid);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -253,7 +266,7 @@ public class ZDOMan
             if (forced != null && !m_tempSectorObjects.Contains(forced)) m_tempSectorObjects.Add(forced);
         }
         foreach (ZDO zdo in m_tempSectorObjects)
-            if (zdo.GetOwner() != peer.m_peer.m_uid && peer.ShouldSend(zdo)) toSync.Add(zdo);
+            if (peer.ShouldSend(zdo)) toSync.Add(zdo);
         ServerSortSendZDOS(toSync, refPos, peer);
     }
 
@@ -305,14 +318,22 @@ public class ZDOMan
         }
     }
 
-    /// <summary>Hands the ZDOs a leaving peer owned near its position to the server.</summary>
+    /// <summary>Gives uid the ZDOs in its active area that have no owner or whose owner is gone,
+    /// and lets go of those it owns in the ring beyond.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
         m_tempNearObjects.Clear();
-        FindSectorObjects(ZoneSystem.GetZone(refPosition), new SimulationDistance(ZoneSystem.ActiveArea, 0, false), m_tempNearObjects);
+        FindSectorObjects(ZoneSystem.GetZone(refPosition), new SimulationDistance(ZoneSystem.ActiveArea, ZoneSystem.ActiveArea, true), m_tempNearObjects);
         foreach (ZDO zdo in m_tempNearObjects)
-            if (zdo.Persistent && zdo.GetOwner() == uid) zdo.SetOwner(s_sessionID);
+        {
+            if (!zdo.Persistent) continue;
+            long owner = zdo.GetOwner();
+            bool near = ZNetScene.InActiveArea(zdo.GetPosition(), refPosition);
+            if (owner == uid && !near) zdo.SetOwner(0L);
+            else if (owner != uid && near && (owner == 0L || (owner != s_sessionID && !m_peers.Exists(peer => peer.m_peer.m_uid == owner))))
+                zdo.SetOwner(uid);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -135,8 +135,8 @@ public class ZNet : MonoBehaviour
     public void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer)) return;
-        if (m_isServer && peer.IsReady()) m_zdoMan.ReleaseNearbyZDOS(peer.m_refPos, peer.m_uid);
         m_zdoMan.RemovePeer(peer);
+        if (m_isServer && peer.IsReady()) m_zdoMan.ReleaseNearbyZDOS(peer.m_refPos, ZDOMan.GetSessionID());
         m_routedRpc.RemovePeer(peer);
         peer.m_rpc.Dispose();
         if (peer.m_server) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
