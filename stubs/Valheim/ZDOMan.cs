@@ -331,7 +331,7 @@ public class ZDOMan
             long owner = zdo.GetOwner();
             bool near = ZNetScene.InActiveArea(zdo.GetPosition(), refPosition);
             if (owner == uid && !near) zdo.SetOwner(0L);
-            else if (owner != uid && near && (owner == 0L || (owner != s_sessionID && !m_peers.Exists(peer => peer.m_peer.m_uid == owner))))
+            else if (near && (owner == 0L || (owner != s_sessionID && !m_peers.Exists(peer => peer.m_peer.m_uid == owner))))
                 zdo.SetOwner(uid);
         }
     }
