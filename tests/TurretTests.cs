@@ -61,6 +61,18 @@ public class TurretTests : WorldTest
     }
 
     [Fact]
+    public void RemovedCannonsLeaveTheOthersFiring()
+    {
+        Ship ship = AtHelm();
+        Host.Run(2);
+        Object.Destroy(ship.transform.Find("Cannons/Cannon_L1").gameObject);
+        Object.Destroy(ship.transform.Find("Cannons/Cannon_R1").gameObject);
+        Creature("Greydwarf", new Vector3(33f, 30f, 77f));
+        FirstShot();
+        Assert.Equal(1, Shots);
+    }
+
+    [Fact]
     public void ShortcutTogglesOutsideTextBoxesAndChat()
     {
         Ship ship = AtHelm();

@@ -141,9 +141,10 @@ namespace JalneTix.Cannons
 
         private static void Scan(Player player, float now)
         {
-            // Enforces the global spacing between shots. barrels[0].parent is the cannon root, so
-            // an inactive root means no cannons are fitted and nothing is tried.
-            if (now < lastShot + AutoCannonSettings.Spacing.Value || barrels.Count == 0 || !Mounted(barrels[0].parent)) return;
+            // Enforces the global spacing between shots. An inactive cannon root means no cannons
+            // are fitted and nothing is tried.
+            if (now < lastShot + AutoCannonSettings.Spacing.Value || barrels.Count == 0 ||
+                !Mounted(helmRoot.transform.Find(helmRoot.CannonRootPath))) return;
             ZNetView view = ArtisanGalleon.Host.Invoke(helmRoot);
             // Requests go to the ZDO owner, so without a valid view that has an owner there is
             // nobody to fire.
@@ -207,8 +208,8 @@ namespace JalneTix.Cannons
                 // 0, 1.
                 int index = (cursor + i) % barrels.Count;
                 Transform barrel = barrels[index];
-                var key = (helmId, barrel.name);
                 if (!Mounted(barrel)) continue;
+                var key = (helmId, barrel.name);
                 // Skips barrels that are still reloading and barrels with a request in flight or
                 // in back-off.
                 if (nextFire.TryGetValue(barrel.name, out float ready) && ready > now) continue;

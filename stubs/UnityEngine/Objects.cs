@@ -1,10 +1,10 @@
 /*
  * Stand-in for the Unity engine's object model: objects that compare equal to null once destroyed,
- * game objects with a transform hierarchy and components, and behaviours whose messages (Awake,
- * OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy) the engine calls. An
- * asset (a prefab) takes no messages; Instantiate copies it into the scene the way the engine
- * does: a new instance of each component, its public and [SerializeField] fields copied, and
- * references inside the copied hierarchy pointed at the copies.
+ * after which their name can't be read, game objects with a transform hierarchy and components,
+ * and behaviours whose messages (Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate,
+ * OnDisable, OnDestroy) the engine calls. An asset (a prefab) takes no messages; Instantiate copies
+ * it into the scene the way the engine does: a new instance of each component, its public and
+ * [SerializeField] fields copied, and references inside the copied hierarchy pointed at the copies.
  */
 using System;
 using System.Collections;
@@ -21,7 +21,11 @@ namespace UnityEngine
         internal bool destroyed;
         private string objectName = "";
 
-        public virtual string name { get => objectName; set => objectName = value; }
+        public virtual string name
+        {
+            get => destroyed ? throw new InvalidOperationException("The object has been destroyed.") : objectName;
+            set => objectName = value;
+        }
 
         public static implicit operator bool(Object value) => value is not null && !value.destroyed;
 
