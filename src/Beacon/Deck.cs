@@ -56,16 +56,16 @@ namespace JalneTix.Beacon
                 for (int i = 0; i < count; i++)
                 {
                     RaycastHit hit = Hits[i];
-                    Collider hit_collider = hit.collider;
+                    Collider hitCollider = hit.collider;
 
                     // The float collider is not something to stand on.
-                    if (hit_collider == hull)
+                    if (hitCollider == hull)
                         continue;
 
                     // Accepts colliders on the ship's own rigidbody or under its Ship component;
                     // && binds tighter than ||, so the Ship test still applies when there is no
                     // body.
-                    if (body && hit_collider.attachedRigidbody == body || hit_collider.GetComponentInParent<Ship>() == ship)
+                    if (body && hitCollider.attachedRigidbody == body || hitCollider.GetComponentInParent<Ship>() == ship)
                     {
                         if (!best.collider || hit.distance < best.distance)
                             best = hit;

@@ -114,9 +114,9 @@ namespace JalneTix.Beacon
                     continue;
 
                 // 0 at birth, 1 at the end of its life.
-                float life_ratio = (now - born[i]) / life[i];
+                float lifeRatio = (now - born[i]) / life[i];
 
-                if (life_ratio >= 1 || intensity <= 0)
+                if (lifeRatio >= 1 || intensity <= 0)
                 {
                     line.enabled = false;
                     continue;
@@ -126,7 +126,7 @@ namespace JalneTix.Beacon
                 Color color = Color.white;
                 // For example, halfway through (ratio 0.5) alpha is 0.75 times the intensity; at
                 // 0.9 it is 0.19.
-                color.a = (1 - life_ratio * life_ratio) * intensity;
+                color.a = (1 - lifeRatio * lifeRatio) * intensity;
                 line.startColor = line.endColor = color;
             }
 
@@ -184,8 +184,8 @@ namespace JalneTix.Beacon
 
                 for (int i = 0; i < Points; i++)
                 {
-                    float angle_index = i / (float)(Points - 1);
-                    float current = angle + span * angle_index;
+                    float t = i / (float)(Points - 1);
+                    float current = angle + span * t;
                     bool edge = i == 0 || i == Points - 1;
                     // End points sit exactly on the ring; middle points wander up to 0.1 radially
                     // and 0.06 in depth.

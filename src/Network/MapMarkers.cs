@@ -115,9 +115,7 @@ namespace JalneTix.Network
 
                 // Swapping reuses both dictionaries, and IDs missing from this packet are not
                 // carried over, so their pins are dropped.
-                Dictionary<ZDOID, Sample> old2 = Current;
-                Current = Incoming;
-                Incoming = old2;
+                (Current, Incoming) = (Incoming, Current);
                 Incoming.Clear();
 
                 // After the first packet, Duration follows the observed spacing; for example,
@@ -233,9 +231,9 @@ namespace JalneTix.Network
                     ? local.NextSend + interval
                     : now + interval;
 
-                // dedicated is true when IsDedicated returns false; the host's own row is then
-                // sent and its Session fed, even with no subscribers.
-                bool dedicated = !__instance.IsDedicated();
+                // On a host, which is not a dedicated server, the host's own row is sent and its
+                // Session fed, even with no subscribers.
+                bool host = !__instance.IsDedicated();
                 List<ZNetPeer> peers = __instance.GetPeers();
                 foreach (ZNetPeer peer in peers)
                 {
@@ -244,12 +242,12 @@ namespace JalneTix.Network
                         Recipients.Add(peer.m_rpc);
                     }
                 }
-                if (!dedicated && Recipients.Count == 0) return;
+                if (!host && Recipients.Count == 0) return;
 
                 Positions.Clear();
                 ZDOMan zdoMan = ZDOMan.instance;
                 ZDOID localId = __instance.LocalPlayerCharacterID;
-                if (dedicated && !localId.IsNone() && __instance.IsReferencePositionPublic())
+                if (host && !localId.IsNone() && __instance.IsReferencePositionPublic())
                 {
                     Positions.Write(localId);
                     ZDO zdo = zdoMan.GetZDO(localId);
@@ -282,7 +280,7 @@ namespace JalneTix.Network
                 }
                 Recipients.Clear();
 
-                if (dedicated)
+                if (host)
                 {
                     // Rewinds the package so the host's Session reads it from the start.
                     Positions.SetPos(0);

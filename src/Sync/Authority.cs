@@ -195,12 +195,12 @@ namespace JalneTix.Sync
         {
             // Remembered so the current owner can win each tier and ownership does not bounce
             // between players.
-            long cabinOwner = ship.GetOwner();
+            long currentOwner = ship.GetOwner();
             // The helm value is compared with each rider's player ID, not with its session uid.
             long helm = ship.GetLong(ZDOVars.s_user, 0L);
             long player = 0, peer = 0;
             float nearest = float.PositiveInfinity;
-            bool cabin = false, presence = false;
+            bool ownerAboard = false, ownerNearby = false;
             Vector3 deck = ship.GetPosition();
             foreach (KeyValuePair<long, Rider> pair in Riders)
             {
@@ -211,14 +211,14 @@ namespace JalneTix.Sync
                 if (rider.Deck == ship.m_uid && NearDeck(ship, rider.Position))
                 {
                     if (helm != 0L && helm == rider.PlayerId) return (uid, "helm");
-                    if (uid == cabinOwner) cabin = true;
+                    if (uid == currentOwner) ownerAboard = true;
                     // Among passengers, the lowest uid wins. For example, if uids 7 and 3 are
                     // aboard and owner 9 is not, the result is 3.
                     if (player == 0L || uid < player) player = uid;
                 }
                 if (ZNetScene.InActiveArea(deck, rider.Position))
                 {
-                    if (uid == cabinOwner) presence = true;
+                    if (uid == currentOwner) ownerNearby = true;
                     // Squared distance is enough for comparison. Equal ranges go to the smaller
                     // uid.
                     float range = (deck - rider.Position).sqrMagnitude;
@@ -229,9 +229,9 @@ namespace JalneTix.Sync
                     }
                 }
             }
-            if (cabin) return (cabinOwner, "same passenger");
+            if (ownerAboard) return (currentOwner, "same passenger");
             if (player != 0L) return (player, "passenger");
-            if (presence) return (cabinOwner, "same nearby peer");
+            if (ownerNearby) return (currentOwner, "same nearby peer");
             // If no rider is in the active area, the server keeps the ship.
             if (peer == 0L) return (server, "parked");
             return (peer, "nearby peer");
@@ -271,9 +271,9 @@ namespace JalneTix.Sync
             // Non-ship ZDOs, or data arriving while server leasing is off, pass unchanged.
             if (!SyncModule.ServerLeaseEnabled || !ShipRegistry.IsShip(ship))
                 return true;
-            long sender = peer.m_peer.m_uid, cabin = ship.GetOwner();
+            long sender = peer.m_peer.m_uid, owner = ship.GetOwner();
             ushort current = ship.OwnerRevision;
-            if (sender == cabin)
+            if (sender == owner)
             {
                 // The owner's own updates keep the ship tracked so Reconcile reviews it.
                 Ships.Add(ship.m_uid);

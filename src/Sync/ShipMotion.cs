@@ -502,9 +502,9 @@ internal static class ShipRegistry
         int prefab = zdo.GetPrefab();
         if (Ships.TryGetValue(prefab, out bool known)) return known;
         if (!ZNetScene.instance) return false;
-        GameObject instance = ZNetScene.instance.GetPrefab(prefab);
-        if (!instance) return false;
-        known = instance.TryGetComponent<Ship>(out _);
+        GameObject prototype = ZNetScene.instance.GetPrefab(prefab);
+        if (!prototype) return false;
+        known = prototype.TryGetComponent<Ship>(out _);
         Ships.Add(prefab, known);
         return known;
     }

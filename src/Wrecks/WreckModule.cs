@@ -129,11 +129,11 @@ internal static class WreckModule
 
     internal static void Tick()
     {
-        var zNetInstance = ZNet.instance;
+        var net = ZNet.instance;
         var scene = ZNetScene.instance;
         // Only the server with all world systems present does any work. Clients and early frames
         // return here.
-        if (!Supported || !enabled.Value || !zNetInstance || !zNetInstance.IsServer() || !scene
+        if (!Supported || !enabled.Value || !net || !net.IsServer() || !scene
             || !ZoneSystem.instance || WorldGenerator.instance == null)
         {
             return;
@@ -175,9 +175,9 @@ internal static class WreckModule
 
         // The host's own player is checked against its session id. Peers are checked against their
         // uid, and only when ready and connected.
-        CheckNearPlayer(man, zNetInstance.LocalPlayerCharacterID, ZDOMan.GetSessionID(), distance * distance,
+        CheckNearPlayer(man, net.LocalPlayerCharacterID, ZDOMan.GetSessionID(), distance * distance,
             sectors);
-        foreach (var peer in zNetInstance.GetPeers())
+        foreach (var peer in net.GetPeers())
         {
             if (peer.IsReady() && peer.m_socket.IsConnected())
             {
