@@ -173,7 +173,7 @@ namespace JalneTix.Beacon
 
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
-                CodeMatcher matcher = new CodeMatcher(instructions, null);
+                CodeMatcher matcher = new CodeMatcher(instructions);
                 // These must stay in this order, since each search starts where the previous one
                 // stopped.
                 InsertAfter(matcher, AccessTools.DeclaredMethod(typeof(TeleportWorld), "HaveTarget"), "Connected");
@@ -233,7 +233,7 @@ namespace JalneTix.Beacon
 
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
-                return InjectAfter(new CodeMatcher(instructions, null), AccessTools.DeclaredMethod(typeof(TeleportWorld), "HaveTarget"), AccessTools.DeclaredMethod(typeof(Hover), "Connected")).InstructionEnumeration();
+                return InjectAfter(new CodeMatcher(instructions), AccessTools.DeclaredMethod(typeof(TeleportWorld), "HaveTarget"), AccessTools.DeclaredMethod(typeof(Hover), "Connected")).InstructionEnumeration();
             }
 
             private static bool Connected(bool vanilla, TeleportWorld portal)

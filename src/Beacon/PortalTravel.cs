@@ -198,7 +198,7 @@ internal static class PortalTravel
                     if (!ReferenceEquals(candidate, portal) && candidate.GetString(ZDOVars.s_tag) == tag)
                     {
                         var connected = candidate.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);
-                        if (connected.IsNone() || candidate.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == id)
+                        if (connected.IsNone() || connected == id)
                         {
                             ship = null;
                             break;

@@ -32,9 +32,9 @@ static class ShipDirectory
         // Revision rises even on reset, so anything cached against the previous session's names is
         // seen as stale.
         names.Clear(); scan.Clear(); Subscribers.Clear(); nextScan = 0f; Revision++;
-        rpc.Register(SubscribeRpc, (Action<long>)Subscribe);
-        rpc.Register<ZPackage>(SnapshotRpc, (Action<long, ZPackage>)ReceiveSnapshot);
-        rpc.m_onNewPeer += (Action<long>)RequestNames;
+        rpc.Register(SubscribeRpc, Subscribe);
+        rpc.Register<ZPackage>(SnapshotRpc, ReceiveSnapshot);
+        rpc.m_onNewPeer += RequestNames;
     }
 
     internal static string? Match(string tag)

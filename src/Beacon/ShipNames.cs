@@ -106,9 +106,9 @@ static class ShipNames
     internal static void Register(ZRoutedRpc rpc)
     {
         Renames.Clear(); Finished.Clear(); nextTick = 0f;
-        rpc.Register<ZDOID, string, bool>(RenameRpc, (Action<long, ZDOID, string, bool>)ReceiveRename);
-        rpc.Register<ZDOID, string, double>(ApplyRpc, (Action<long, ZDOID, string, double>)ApplyName);
-        rpc.Register<int>(ResultRpc, (Action<long, int>)ReceiveResult);
+        rpc.Register<ZDOID, string, bool>(RenameRpc, ReceiveRename);
+        rpc.Register<ZDOID, string, double>(ApplyRpc, ApplyName);
+        rpc.Register<int>(ResultRpc, ReceiveResult);
     }
 
     private static void Request(ZDOID ship, string name, bool restoring)

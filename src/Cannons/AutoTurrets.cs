@@ -122,7 +122,7 @@ namespace JalneTix.Cannons
                 !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Minimap.IsOpen() && !Chat.instance.HasFocus())
             {
                 armed = !armed;
-                player.Message(MessageHud.MessageType.Center, armed ? "Автотурелі увімкнено" : "Автотурелі вимкнено", 0, null, false);
+                player.Message(MessageHud.MessageType.Center, armed ? "Автотурелі увімкнено" : "Автотурелі вимкнено");
             }
             float now = Time.time;
             if (armed && now >= nextScan)
@@ -410,7 +410,7 @@ namespace JalneTix.Cannons
             // six seconds.
             if (now < lastNotice + 6f) return;
             lastNotice = now;
-            player.Message(MessageHud.MessageType.Center, text, 0, null, false);
+            player.Message(MessageHud.MessageType.Center, text);
         }
 
         private static void Tally(string reason)
