@@ -30,7 +30,7 @@ static class BeaconModule
             return;
 
         // Exact runtime assembly, taken from the loaded plugin instance.
-        Assembly artisan = Chainloader.PluginInfos["Dreanegade.Artisan_Mastery"].Instance.GetType().Assembly;
+        Assembly artisan = Chainloader.PluginInfos[Plugin.ArtisanGuid].Instance.GetType().Assembly;
         // A missing type yields null through ?., which leaves the module disabled instead of
         // throwing.
         markSetup = artisan.GetType("Artisan_Mastery.NavigationMarkPatch")?.GetMethod("Postfix", AccessTools.allDeclared);

@@ -693,7 +693,6 @@ internal static class AutoCannonSettings
 
     internal static void Bind(LegacyConfig config)
     {
-        #region      | >—— Config Init ———————————————————— <
         // The shortcut and StartArmed are bound directly as local preferences. Everything bound
         // through Setting is marked admin-only.
         Shortcut = config.Bind("Controls", "Toggle automatic cannons",
@@ -741,7 +740,6 @@ internal static class AutoCannonSettings
           "Full flight-path checks per scan, shared by all cannons.");
         Diagnostics = config.Bind("Diagnostics", "Log automatic fire decisions", false,
           "Write why automatic shots were or were not fired to the BepInEx log of the helmsman and of the galleon's owner.");
-        #endregion
 
         // These local helpers capture config and attach the admin-only attribute. Number and Count
         // add an inclusive range of accepted values.

@@ -30,7 +30,7 @@ namespace JalneTix.Cannons
         /// Ammo index of the bomb. Its bit is cleared from both ammo masks, and the owner refuses
         /// it, when bombs are disabled in the settings.
         /// </summary>
-        private const int BombAmmo = 4;
+        private const int BombAmmo = AutoCannonSettings.Bomb;
 
         /// <summary>
         /// Helm state for the galleon the local player is steering. It is reset whenever Update

@@ -17,8 +17,8 @@ namespace JalneTix.Cannons
         /// <summary>
         /// IsCannon accepts hit types within this inclusive range.
         /// </summary>
-        private const int FirstCannonHitType = 230;
-        private const int LastCannonHitType = 236;
+        private const int FirstCannonHitType = (int)CannonHit.Stone;
+        private const int LastCannonHitType = (int)CannonHit.BombAreaBlast;
 
         /// <summary>
         /// Percentage entries are stored as 0 to 100 and multiplied by 0.01 where they are used.

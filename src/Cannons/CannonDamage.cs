@@ -99,7 +99,7 @@ static class CannonDamage
         /// damage and radius that earlier prefixes set.
         /// </summary>
         [HarmonyPriority(Priority.Last)]
-        [HarmonyAfter("treextr.pathofvalheiman")]
+        [HarmonyAfter(Plugin.PovGuid)]
         static void Prefix(Character __instance, HitData hit)
         {
             // Only the target's owner computes the damage; non-owners and unmarked hits return

@@ -264,7 +264,7 @@ static class CannonImpact
     {
         static bool Prepare() => CannonModule.Enabled;
 
-        [HarmonyBefore("treextr.pathofvalheiman")]
+        [HarmonyBefore(Plugin.PovGuid)]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
         {
             // Every Damage call in DoAOE gets the projectile (argument 0) pushed and is redirected
@@ -385,7 +385,7 @@ static class CannonImpact
             return character && CannonBalance.IsHostile(character);
         }
 
-        [HarmonyBefore("treextr.pathofvalheiman")]
+        [HarmonyBefore(Plugin.PovGuid)]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code, ILGenerator generator)
         {
             MethodInfo prepare = AccessTools.DeclaredMethod(typeof(CannonImpact), nameof(PrepareBlast));

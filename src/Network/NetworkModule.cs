@@ -21,7 +21,7 @@ namespace JalneTix.Network
         /// <summary>
         /// Harmony owner id of this plugin, excluded from conflict warnings.
         /// </summary>
-        private const string PluginGuid = "calvetro.jalnetix";
+        private const string PluginGuid = Plugin.Guid;
         /// <summary>
         /// If a plugin with this id is loaded, the module stands down; its settings file is also
         /// the main migration source.

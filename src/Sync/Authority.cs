@@ -264,7 +264,7 @@ namespace JalneTix.Sync
                     dataRevision <= ship.DataRevision &&
                     proposedOwner != ship.GetOwner() &&
                     ShipRegistry.IsShip(ship) &&
-                    Jotunn.Utils.ModCompatibility.IsModuleOnServer("calvetro.jalnetix"))
+                    Jotunn.Utils.ModCompatibility.IsModuleOnServer(Plugin.Guid))
                     ship.DataRevision = dataRevision - 1u;
                 return true;
             }

@@ -182,7 +182,7 @@ internal sealed class ShipMotion : MonoBehaviour
                 }
 
                 // Runs only on the first owner step after another peer held the ship.
-                if (!wasMine && SyncModule.Lease.Value && ModCompatibility.IsModuleOnServer("calvetro.jalnetix"))
+                if (!wasMine && SyncModule.Lease.Value && ModCompatibility.IsModuleOnServer(Plugin.Guid))
                 {
                     // Freshly acquired authority continues from the last replicated motion.
                     previousPose = new Pose { Position = body.position, Rotation = body.rotation };
