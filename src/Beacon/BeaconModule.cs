@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using UnityEngine;
 
 namespace JalneTix.Beacon;
 

@@ -2,7 +2,6 @@
  * Defines where cannons take ammunition from and the byte code recorded for each kind of cannon
  * hit.
  */
-using BepInEx.Configuration;
 
 namespace JalneTix.Cannons;
 

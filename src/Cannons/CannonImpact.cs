@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Pool;

@@ -3,9 +3,6 @@
  * patch's Prepare reads, so Bind must run before Harmony applies those patches.
  */
 using BepInEx.Configuration;
-using HarmonyLib;
-using System.Reflection.Emit;
-using UnityEngine;
 
 namespace JalneTix.Cannons;
 

@@ -3,9 +3,7 @@
  * that check returns true for a ship's anchor lever. Patch returns false and applies nothing when
  * that method is absent or does not return bool.
  */
-using JalneTix;
 using HarmonyLib;
-using System.Reflection.Emit;
 using UnityEngine;
 
 namespace JalneTix.Crate

@@ -3,7 +3,6 @@
  * and Galleon.Bind to report nothing missing, and only then does Patch apply the Galleon patches
  * and try the anchor-lever patch.
  */
-using JalneTix;
 using HarmonyLib;
 
 namespace JalneTix.Crate

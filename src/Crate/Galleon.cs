@@ -5,7 +5,6 @@
  * crate item, and building a Galleon from such a crate puts that data on the new ship's ZDO. The
  * name goes into the restore marker, so the server checks it before it is applied.
  */
-using JalneTix;
 using JalneTix.Beacon;
 using HarmonyLib;
 using System.Reflection;

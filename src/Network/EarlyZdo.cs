@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using JalneTix.Sync;
 using HarmonyLib;
 
 namespace JalneTix.Network;

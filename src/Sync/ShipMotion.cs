@@ -10,7 +10,6 @@
  * state, when the world shuts down.
  */
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Utils;
 using UnityEngine;

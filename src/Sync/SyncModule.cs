@@ -3,8 +3,6 @@
  * must run before any patch reads the entries.
  */
 using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace JalneTix.Sync;

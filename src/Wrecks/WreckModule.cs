@@ -10,7 +10,6 @@
  */
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace JalneTix.Wrecks;
