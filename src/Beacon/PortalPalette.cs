@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace JalneTix.Beacon;
 
-/// <summary>Recolors the Serpent portal in a local material block; every original block returns on exit.</summary>
+/// <summary>Recolors the vanilla portal in a local material block; every original block returns on exit.</summary>
 internal sealed class PortalPalette
 {
     /// <summary>

@@ -16,7 +16,7 @@ using UnityEngine;
 
 namespace JalneTix.Beacon;
 
-/// <summary>Serpent portals are personal exits over one shared boat. The walk is untouched; the landing
+/// <summary>Vanilla portals are personal exits over one shared boat. The walk is untouched; the landing
 /// is the boat's confirmed live deck. Without the server module the vanilla walk applies.</summary>
 internal static class PortalTravel
 {
@@ -116,7 +116,7 @@ internal static class PortalTravel
         return IsVanillaPortal(portal);
     }
 
-    /// <summary>Only Serpent's own prefab is redirected: a mark another mod put on an ordinary portal does not change its exit.</summary>
+    /// <summary>Only the game's own portal prefab is redirected: a mark another mod put on an ordinary portal does not change its exit.</summary>
     internal static bool IsVanillaPortal(ZDO portal)
     {
         if (portal == null || !Game.instance)
